@@ -1,0 +1,7 @@
+namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
+{
+    /// <summary>
+    /// Raised when a card becomes ready, which can come after the inserted event.
+    /// </summary>
+    internal delegate void SecureElementReadyEventHandler(object sender, SecureElementReadyEventArgs eventArgs);
+}

@@ -1,0 +1,7 @@
+namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
+{
+    /// <summary>
+    /// Raised when a card is removed.
+    /// </summary>
+    internal delegate void SecureElementRemovedEventHandler(object sender, SecureElementRemovedEventArgs eventArgs);
+}

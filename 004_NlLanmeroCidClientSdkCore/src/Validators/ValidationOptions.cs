@@ -1,0 +1,7 @@
+namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
+{
+    internal class ValidationOptions
+    {
+        internal RevocationCheckMechanism RevocationCheckMechanism { get; set; }
+    }
+}
