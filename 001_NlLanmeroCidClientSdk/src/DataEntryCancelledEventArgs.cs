@@ -25,7 +25,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk
     }
 
     /// <summary>
-    /// Unlike the list reason enum, these members are numbered 0 to 4 with no gap, so equal names
+    /// Unlike the list reason enum, these members are numbered 0 to 5 with no gap, so equal names
     /// do not have equal values.
     /// </summary>
     public enum DataEntryRetrieveCancelledReason
@@ -34,6 +34,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk
         Unsupported,
         IncorrectProfile,
         SessionNotOpen,
-        Error
+        Error,
+        IncorrectData
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using Nl.Lanmero.Cid.Client.Sdk.Exceptions;
 
 namespace Nl.Lanmero.Cid.Client.Sdk
 {

@@ -58,6 +58,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk
         /// <summary>
         /// An unexpected situation occurred and the reason is listed in the Debug Information logs
         /// </summary>
-        Error = 12
+        Error = 12,
+
+        /// <summary>
+        /// The signer entered a wrong PIN
+        /// </summary>
+        WrongPin = 13
     }
 }

@@ -78,29 +78,29 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             Dictionary<string, ISignatureValidator> signatureValidators
         )
         {
-            // With a null proxy every field stays unset and no events are wired; the fetch
-            // handlers then report Error, while other paths would hit null fields.
+            _invocationService = invocationService;
+            _sessionStore = sessionStore;
+            _assemblers = assemblers;
+            _attributeStore = new Dictionary<Guid, Dictionary<string, string>>();
+            _logger = logger;
+            _dataEntryStore = dataEntryStore;
+            _signatureValidators = signatureValidators;
+
+            // With a null proxy no events are wired and the proxy fields stay unset; the fetch
+            // handlers then report Error.
             if (serviceProxy == null)
             {
                 return;
             }
 
             _serviceProxy = serviceProxy;
-            _invocationService = invocationService;
-            _sessionStore = sessionStore;
-            _assemblers = assemblers;
-            _attributeStore = new Dictionary<Guid, Dictionary<string, string>>();
 
             _certificate = certificate;
             // The RSA private key of this certificate unwraps the AES key of every payload; a
             // certificate without a private key leaves it null and decryption fails.
             _privateKey = certificate.GetRSAPrivateKey();
             _signRequestBagStore = signRequestBagStore;
-            _dataEntryStore = dataEntryStore;
             _serviceProxyFactory = serviceProxyFactory;
-            _logger = logger;
-
-            _signatureValidators = signatureValidators;
 
             InitializeEvents(serviceProxy);
         }
@@ -122,7 +122,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             serviceProxy.DataEntryFetched += _serviceProxy_DataEntryFetched;
         }
 
-        private void _serviceProxy_DataEntriesRetrieved(object sender, DataEntriesRetrievedEventArgs eventArgs)
+        private void _serviceProxy_DataEntriesRetrieved(object sender, Types.DataEntriesRetrievedEventArgs eventArgs)
         {
             var command = new DataEntriesRetrievedCommand(eventArgs.SessionId, eventArgs.InvocationId,
                 eventArgs.DataEntries, DataEntriesRetrievedCommandHandler);
@@ -152,12 +152,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             // at once with the still-encrypted payload under "Payload". Other types are ignored.
             switch (eventArgs.Entry.Type)
             {
-                case DataEntryType.Scan_Prepare:
+                case DataEntryType.WidData:
                     var prepareCommand = new DataEntryFetchedCommand(eventArgs.Entry.SessionId, eventArgs.InvocationId,
                         eventArgs.Entry, DataEntryFetchedCommandHandler);
                     _invocationService.Execute(prepareCommand, this);
                     break;
-                case DataEntryType.Scan_Execute:
+                case DataEntryType.PlainTextData:
                     var attributes = new Dictionary<string, string>();
                     attributes.Add("Payload", eventArgs.Entry.Payload);
                     DataEntryReceived?.Invoke(this,
@@ -195,7 +195,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             DataEntriesCancelled?.Invoke(this, new DataEntriesRetrieveCancelledEventArgs(command.SessionId, reason));
         }
 
-        private void _serviceProxy_DataEntryRetrieved(object sender, DataEntryRetrievedEventArgs eventArgs)
+        private void _serviceProxy_DataEntryRetrieved(object sender, Types.DataEntryRetrievedEventArgs eventArgs)
         {
             // After Dispose, retrieved entries are dropped without raising any event.
             if (_disposed)
@@ -255,7 +255,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             }
 
             var certificate = Convert.FromBase64String(entry.SecureElement
-                .SelectCertificate(CertificateKeyUsageFilter.SIGNING)
+                .SelectCertificate(CertificateKeyUsageFilter.NonRepudiation)
                 .RawValue);
             if (!_assemblers.TryGetValue(TOKEN_PROFILE_3, out var assembler) || assembler == null)
             {
@@ -312,6 +312,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             // This writes into the PropertyBag created with the request options; it must exist by
             // this point or this line throws.
             bag.RequestOptions.SignatureOptions.PropertyBag["qualified"] = "true";
+            bag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiation;
 
             try
             {
@@ -395,10 +396,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             return element2.GetString();
         }
 
-        private SignDataRequestBag CreateSignDataRequestBag(string data, string referenceId, string profile,
+        private Types.SignDataRequestBag CreateSignDataRequestBag(string data, string referenceId, string profile,
             string hashAlgorithm, string semiFinishedSignedToken)
         {
-            var signDataRequest = new SignDataRequest(Guid.NewGuid(), data, referenceId);
+            var signDataRequest = new Types.SignDataRequest(Guid.NewGuid(), data, referenceId);
 
             if (!string.IsNullOrEmpty(semiFinishedSignedToken))
             {
@@ -407,20 +408,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 signDataRequest.AssemblerState = assemblerState;
             }
 
-            var bag = new SignDataRequestBag(profile, hashAlgorithm) {signDataRequest};
+            var bag = new Types.SignDataRequestBag(profile, hashAlgorithm);
+            bag.Add(signDataRequest);
             return bag;
         }
 
-        private SignedDataBag CreateSignedDataBag(Guid transactionId, Guid signDataRequestId, string data)
+        private Types.SignedDataBag CreateSignedDataBag(Guid transactionId, Guid signDataRequestId, string data)
         {
-            var commit = new SignedData();
+            var commit = new Types.SignedData();
             commit.Data = data;
             commit.SignDataRequestId = signDataRequestId;
 
-            var bag = new SignedDataBag(transactionId)
-            {
-                commit
-            };
+            var bag = new Types.SignedDataBag(transactionId);
+            bag.Add(commit);
 
             return bag;
         }
@@ -487,7 +487,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 new DataEntryRetrieveCancelledEventArgs(command.SessionId, command.DataEntryId, reason));
         }
 
-        private void _serviceProxy_InternalransactionFinished(object sender, TransactionFinishedEventArgs eventArgs)
+        private void _serviceProxy_InternalransactionFinished(object sender, Types.TransactionFinishedEventArgs eventArgs)
         {
             var bag = OutputConverter.ToExternalSignedDataBag(eventArgs.SignedDataBag);
 
@@ -566,7 +566,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             }
 
             var certificate = Convert.FromBase64String(sessionEntry.SecureElement
-                .SelectCertificate(CertificateKeyUsageFilter.SIGNING)
+                .SelectCertificate(CertificateKeyUsageFilter.NonRepudiation)
                 .RawValue);
 
             // Validators are chosen by the bag's hash algorithm, "sha-256" for scan tokens; an
@@ -650,10 +650,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         }
 
         private void _serviceProxy_InternalTransactionCancelled(object sender,
-            TransactionCancelledEventArgs eventArgs)
+            Types.TransactionCancelledEventArgs eventArgs)
         {
             var command = new SignTransactionCancelledEventCommand(eventArgs.SessionId, eventArgs.TransactionId, Guid.Empty,
-                eventArgs.Reason, SignTransactionCancelledCommandHandler);
+                OutputConverter.ToExternalTransactionCancellReason(eventArgs.Reason), SignTransactionCancelledCommandHandler);
             _invocationService.Execute(command, this);
         }
 

@@ -8,7 +8,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
     /// Runs diagnose retrieval as a multithreaded command, so the event is raised on a thread-pool
     /// thread, not on the caller's thread.
     /// </summary>
-    internal sealed class DiagnoseProvider : IDiagnoseProvider, Types.IExecutionInfo
+    internal sealed class DiagnoseProvider : Sdk.IDiagnoseProvider, Types.IExecutionInfo
     {
         private readonly InvocationService _invocationService;
         private readonly List<Diagnose.IDiagnoseProvider> _coreDiagnoseProviders;

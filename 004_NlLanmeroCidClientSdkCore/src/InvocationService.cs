@@ -8,6 +8,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
     using System.Collections.Concurrent;
     using System.Linq;
     using System.Threading;
+    using LogLevel = Nl.Lanmero.Cid.Client.Sdk.LogLevel;
 
     /// <summary>
     /// Service executing commands.

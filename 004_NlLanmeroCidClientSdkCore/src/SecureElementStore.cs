@@ -5,7 +5,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
     using Nl.Lanmero.Cid.Client.Sdk.Core.Parsers;
     using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
     using System;
-    using Types = Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
     /// <summary>
     /// Turns service proxy callbacks into commands so that SDK events are raised through the
@@ -227,7 +226,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 return;
             }
-            SecureElementRetrieveCancelledEventCommand command = new SecureElementRetrieveCancelledEventCommand(eventArgs.SessionId, eventArgs.InvocationId, eventArgs.Reason, SecureElementRetrieveCancelledEventCommandHandler);
+            SecureElementRetrieveCancelledEventCommand command = new SecureElementRetrieveCancelledEventCommand(eventArgs.SessionId, eventArgs.InvocationId, OutputConverter.ToExternalSecureElementRetrieveCancelledReason(eventArgs.Reason), SecureElementRetrieveCancelledEventCommandHandler);
             this._invocationService.Execute(command, this);
         }
 
@@ -256,7 +255,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 return;
             }
 
-            SecureElement externalSecureElement = eventArgs.SecureElement.ToExternalSecureElement();
+            SecureElement externalSecureElement = OutputConverter.ToExternalSecureElement(eventArgs.SecureElement);
 
             // Validation and parsing run on the proxy's callback thread before queuing, so the
             // event arguments carry finished ParsedFields and Warnings.

@@ -189,7 +189,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         private void ServiceProxySessionClosed(object sender, Types.SessionClosedEventArgs eventArgs)
         {
             if (_disposed) return;
-            var command = new SessionClosedEventCommand(eventArgs.SessionId, eventArgs.InvocationId, eventArgs.Reason,
+            var command = new SessionClosedEventCommand(eventArgs.SessionId, eventArgs.InvocationId, OutputConverter.ToExternalSessionClosedReason(eventArgs.Reason),
                 SessionClosedEventCommandHandler);
             _invocationService.Execute(command, this);
         }
@@ -285,7 +285,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         {
             if (_disposed) return;
             var command = new SessionOpenCancelledEventCommand(eventArgs.SessionId, eventArgs.InvocationId,
-                eventArgs.Reason, SessionOpenCancelledEventCommandHandler);
+                OutputConverter.ToExternalSessionOpenCancelledReason(eventArgs.Reason), SessionOpenCancelledEventCommandHandler);
             _invocationService.Execute(command, this);
         }
 

@@ -367,7 +367,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 			}
 
 			// Host-initiated closes always carry ApplicationRequested as the reason.
-			var command = new CloseSessionCommand(sessionId, CloseSessionCommandHandler, SessionClosedReason.ApplicationRequested);
+			var command = new CloseSessionCommand(sessionId, CloseSessionCommandHandler, Types.SessionClosedReason.ApplicationRequested);
 			_invocationService.Execute(command, _serviceProxy);
 		}
 
@@ -397,7 +397,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="eventArgs"></param>
-		private void _serviceProxy_SessionClosed(object sender, SessionClosedEventArgs eventArgs)
+		private void _serviceProxy_SessionClosed(object sender, Types.SessionClosedEventArgs eventArgs)
 		{
 			if (_disposed) return;
 
@@ -405,7 +405,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				(
 					 eventArgs.SessionId,
 					 eventArgs.InvocationId,
-					 eventArgs.Reason,
+					 OutputConverter.ToExternalSessionClosedReason(eventArgs.Reason),
 					 SessionClosedEventCommandHandler
 				);
 			// The event is not handled inline. It is queued as a command with this object as
@@ -450,7 +450,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="eventArgs"></param>
-		private void _serviceProxy_SessionOpenCancelled(object sender, SessionOpenCancelledEventArgs eventArgs)
+		private void _serviceProxy_SessionOpenCancelled(object sender, Types.SessionOpenCancelledEventArgs eventArgs)
 		{
 			if (_disposed) return;
 
@@ -458,7 +458,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				(
 					 eventArgs.SessionId,
 					 eventArgs.InvocationId,
-					 eventArgs.Reason,
+					 OutputConverter.ToExternalSessionOpenCancelledReason(eventArgs.Reason),
 					 SessionOpenCancelledEventCommandHandler
 				);
 			_invocationService.Execute(command, this);
@@ -498,7 +498,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="eventArgs"></param>
-		private void _serviceProxy_SessionInitialized(object sender, SessionInitializedEventArgs eventArgs)
+		private void _serviceProxy_SessionInitialized(object sender, Types.SessionInitializedEventArgs eventArgs)
 		{
 			if (_disposed) return;
 
@@ -531,7 +531,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 			catch (Exception ex)
 			{
 				Close(command.SessionId);
-				SessionOpenCancelled?.Invoke(this, new SessionOpenCancelledEventArgs(command.SessionId, SessionOpenCancelledReason.AsyncDigidsignException));
+				SessionOpenCancelled?.Invoke(this, new SessionOpenCancelledEventArgs(command.SessionId, SessionOpenCancelledReason.Error));
 				throw ex;
 			}
 		}
@@ -614,7 +614,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
-		private void _serviceProxy_SessionOpened(object sender, SessionOpenedEventArgs args)
+		private void _serviceProxy_SessionOpened(object sender, Types.SessionOpenedEventArgs args)
 		{
 			// There is no disposed check here; the handler does it. The sender is kept as the
 			// proxy so a session with no store entry can be stored with the proxy that raised the
@@ -685,7 +685,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="eventArgs"></param>
-        private void _serviceProxy_PinCheckVerified(object sender, PinCheckedEventArgs eventArgs)
+        private void _serviceProxy_PinCheckVerified(object sender, Types.PinCheckedEventArgs eventArgs)
         {
             if (_disposed) return;
 

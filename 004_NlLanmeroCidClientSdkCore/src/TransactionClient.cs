@@ -62,7 +62,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="eventArgs"></param>
-		internal void _serviceProxy_TransactionCancelled(object sender, TransactionCancelledEventArgs eventArgs)
+		internal void _serviceProxy_TransactionCancelled(object sender, Types.TransactionCancelledEventArgs eventArgs)
 		{
 			// The reason is converted to the external type here, before queueing, so the handler
 			// only forwards it.
@@ -115,7 +115,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="eventArgs"></param>
-		internal void _serviceProxy_TransactionSubmitted(object sender, TransactionSubmittedEventArgs eventArgs)
+		internal void _serviceProxy_TransactionSubmitted(object sender, Types.TransactionSubmittedEventArgs eventArgs)
 		{
 			if (_disposed) return;
 

@@ -126,7 +126,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				// Aborted. An empty Content dictionary passes this check.
 				if (command.SignDataRequestBag == null || command.SignDataRequestBag.Content.Values.Any(p => string.IsNullOrEmpty(p.Data)))
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -135,7 +135,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (!_assemblers.TryGetValue(command.SignDataRequestBag.Profile, out var assembler) || assembler == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnsupportedProfile, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.IncorrectProfile, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -146,7 +146,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (storeEntry == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnknownSession, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.SessionNotOpen, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -157,7 +157,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				// card has no certificate with that key usage.
 				if (command.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter.HasFlag(CertificateKeyUsageFilter.NonRepudiation) && storeEntry.SecureElement.SelectCertificate(CertificateKeyUsageFilter.NonRepudiation) == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.NonRepudiationNotSupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Unsupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -169,7 +169,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				// apart by reason alone.
 				if (command.SignDataRequestBag.HashAlgorithm == "sha-1" && storeEntry.SecureElement.IsMobile)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.NonRepudiationNotSupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Unsupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -180,7 +180,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				// more documents is cancelled before any assembling work is done.
 				if (command.SignDataRequestBag.Content.Count > 1 && storeEntry.SecureElement.IsMobile)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.NonRepudiationNotSupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Unsupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -191,7 +191,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				// card is turned away here, before the certificate is read.
 				if (command.SignDataRequestBag.Profile == "token-1" && storeEntry.SecureElement.IsUzi == false)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.NonRepudiationNotSupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Unsupported, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -226,7 +226,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 			}
 			catch (Exception ex)
 			{
-				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 				_invocationService.Execute(eventCommand, this);
 
@@ -250,7 +250,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (signRequestStoreEntry == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -263,7 +263,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (storeEntry == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnknownSession, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.SessionNotOpen, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -276,7 +276,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (string.IsNullOrEmpty(originalRequest?.Data))
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -299,7 +299,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (signedData == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -316,7 +316,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (signatureValidator == null)
 				{
-					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					_invocationService.Execute(eventCommand, this);
 
@@ -329,7 +329,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				{
 					if (!signatureValidator.IsValid(originalData, Convert.FromBase64String(storeEntry.SecureElement.SelectCertificate(signRequestStoreEntry.SignDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter).RawValue), signature))
 					{
-						SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnsupportedSecureElement, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+						SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.IncorrectSignature, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 						_invocationService.Execute(eventCommand, this);
 
@@ -362,7 +362,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 			}
 			catch (Exception ex)
 			{
-				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 				_invocationService.Execute(eventCommand, this);
 
@@ -379,7 +379,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 			if (string.IsNullOrEmpty(command.UserName))
 			{
-				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.InvalidSignerUserName, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.UnknownSigner, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 				_invocationService.Execute(eventCommand, this);
 
@@ -388,7 +388,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 			if (command.SignDataRequestBag == null || command.SignDataRequestBag.Content.Values.Any(p => string.IsNullOrEmpty(p.Data)))
 			{
-				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.Aborted, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+				SignTransactionCancelledEventCommand eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.Error, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 				_invocationService.Execute(eventCommand, this);
 
@@ -419,7 +419,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				if (storeEntry == null)
 				{
-					var eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnknownSession, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+					var eventCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.SessionNotOpen, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 					// The parked request is removed first, so no later event can pick up a
 					// transaction that has already been cancelled.
@@ -443,7 +443,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 				return;
 			}
 		
-			var cancelledEvenCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnknownSession, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+			var cancelledEvenCommand = new SignTransactionCancelledEventCommand(command.SessionId, command.TransactionId, command.TransactionId, TransactionCancelledReason.SessionNotOpen, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 			_invocationService.Execute(cancelledEvenCommand, this);
 		}
@@ -547,7 +547,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 				_signRequestBagStore.Remove(signRequestStoreEntry.TransactionId);
 
-				var cancelledEvenCommand = new SignTransactionCancelledEventCommand(eventArgs.SessionId, signRequestStoreEntry.TransactionId, eventArgs.InvocationId, Nl.Lanmero.Cid.Client.Sdk.Core.TransactionCancelledReason.UnknownSession, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
+				var cancelledEvenCommand = new SignTransactionCancelledEventCommand(eventArgs.SessionId, signRequestStoreEntry.TransactionId, eventArgs.InvocationId, TransactionCancelledReason.SessionNotOpen, new SignTransactionCancelledEventCommand.SignTransactionCancelledEventDelegate(SignTransactionCancelledEventCommandHandler));
 
 				try
 				{

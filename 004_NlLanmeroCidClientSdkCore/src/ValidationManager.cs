@@ -46,14 +46,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             if(signatureValidator == null)
             {
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.UnsupportedHashAlgorithm,
+                    command.InvocationId, ValidationCancelledReason.IncorrectAlgorithm,
                     ValidationCancelledCommandHandler), this);
                 return;
             }
             if(!_assemblers.TryGetValue(command.ValidationRequest.ProfileName, out var assembler) || assembler == null)
             {
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.UnsupportedProfile,
+                    command.InvocationId, ValidationCancelledReason.IncorrectProfile,
                     ValidationCancelledCommandHandler), this);
                 return;
             }
@@ -61,7 +61,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             if (string.IsNullOrWhiteSpace(command.ValidationRequest.Certificate))
             {
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.MissingCertificate,
+                    command.InvocationId, ValidationCancelledReason.InvalidCertificate,
                     ValidationCancelledCommandHandler), this);
                 return;
             }
@@ -77,7 +77,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 _logger.LogError($"Could not recalculate and parse. command: {command.GetType().Name} | {command.ToJson()} exception: {exception}");
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.GenericException,
+                    command.InvocationId, ValidationCancelledReason.Error,
                     ValidationCancelledCommandHandler), this);
                 return;
             }
@@ -85,7 +85,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             if (string.IsNullOrWhiteSpace(recalculatedHash) || string.IsNullOrWhiteSpace(signature))
             {
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.UnsupportedValues,
+                    command.InvocationId, ValidationCancelledReason.IncorrectData,
                     ValidationCancelledCommandHandler), this);
                 return;
             }
@@ -98,7 +98,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             catch
             {
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.UnsupportedValues,
+                    command.InvocationId, ValidationCancelledReason.IncorrectData,
                     ValidationCancelledCommandHandler), this);
 
                 return;
@@ -112,7 +112,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             catch
             {
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.UnsupportedValues,
+                    command.InvocationId, ValidationCancelledReason.IncorrectData,
                     ValidationCancelledCommandHandler), this);
 
                 return;
@@ -122,7 +122,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 _logger.LogError($"Could not validate signature. command: {command.GetType().Name} | {command.ToJson()}");
                 _invocationService.Execute(new ValidationCancelledCommand(
-                    command.InvocationId, ValidationCancelledReason.SignatureInvalid,
+                    command.InvocationId, ValidationCancelledReason.IncorrectSignature,
                     ValidationCancelledCommandHandler), this);
                 return;
             }

@@ -8,13 +8,11 @@ using System.Text;
 using System.Xml;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Algorithms;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Extensions;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Repository;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Templates;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
-using Nl.Lanmero.CidSigner.SymbolGeneration;
-
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
     /// <summary>
     /// Provides the same functionality as the hash 1 assembler, generic, but with the X.509 signed info element added
     /// </summary>

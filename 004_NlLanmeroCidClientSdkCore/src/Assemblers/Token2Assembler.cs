@@ -9,6 +9,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
     using System.Security.Cryptography.Xml;
     using System.Xml;
     using Algorithms;
+    using Extensions;
     using Templates;
     using Types;
 

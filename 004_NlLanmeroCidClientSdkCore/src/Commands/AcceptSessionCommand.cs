@@ -1,5 +1,4 @@
 using System;
-using ApplicantCidService;
 using Newtonsoft.Json;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands

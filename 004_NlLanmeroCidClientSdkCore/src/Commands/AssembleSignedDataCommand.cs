@@ -1,10 +1,10 @@
 using System;
-using ApplicantCidService;
 using Newtonsoft.Json;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
     /// <summary>
     /// Carries the signed results of one transaction within a session to the handler; the delegate
     /// is left out of JSON.

@@ -1,10 +1,10 @@
 using System;
-using ApplicantCidService;
 using Newtonsoft.Json;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
     /// <summary>
     /// Carries the session and cancel reason to its handler; the handler is excluded from JSON so
     /// the command serialises as plain data.

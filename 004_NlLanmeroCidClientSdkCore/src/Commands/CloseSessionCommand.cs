@@ -1,10 +1,10 @@
 using System;
-using ApplicantCidService;
 using Newtonsoft.Json;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
     /// <summary>
     /// Closes a session with a reason; the handler is ignored by JSON so only the data round-trips.
     /// </summary>

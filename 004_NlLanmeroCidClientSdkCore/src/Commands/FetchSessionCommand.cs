@@ -1,9 +1,10 @@
 using System;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Newtonsoft.Json;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
   /// <summary>
   /// Requests session data for a sign transaction.
   /// </summary>

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Newtonsoft.Json;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
   /// <summary>
   /// Delivers nonce information retrieved for a session.
   /// </summary>

@@ -1,9 +1,10 @@
 using System;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Newtonsoft.Json;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
   /// <summary>
   /// Signs a transaction, addressed either by session or by signer user name.
   /// </summary>

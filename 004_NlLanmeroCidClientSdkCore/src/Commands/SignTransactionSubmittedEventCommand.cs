@@ -1,8 +1,8 @@
-using Nl.Lanmero.Cid.Client.Sdk.Core.Logicflow;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
     /// <summary>
     /// To be generated when the server has been notified by the gateway that a document has been signed. This means
     /// the process should continue through the workflow to retrieve the result, i.e. the signed data.

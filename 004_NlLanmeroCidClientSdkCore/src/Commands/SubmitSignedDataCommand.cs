@@ -1,8 +1,8 @@
-using Nl.Lanmero.Cid.Client.Sdk.Core.Logicflow;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
+    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+
     /// <summary>
     /// To be generated when the signed data of a transaction is available and needs to be submitted for further
     /// processing within the workflow.

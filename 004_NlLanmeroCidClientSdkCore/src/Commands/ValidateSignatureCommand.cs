@@ -1,4 +1,3 @@
-using Nl.Lanmero.Cid.Client.Sdk.Core.Logicflow;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {

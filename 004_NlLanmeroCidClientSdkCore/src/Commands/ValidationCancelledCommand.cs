@@ -1,5 +1,4 @@
 using System;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Logicflow;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands

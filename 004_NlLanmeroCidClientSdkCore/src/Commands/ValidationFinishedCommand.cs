@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Logicflow;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands

@@ -81,7 +81,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Conversion
         /// </summary>
         public static Types.SignedDataBag ToInternalSignedDataBag(SignedDataBag externalSignedDataBag)
         {
-            var internalSignedDataBag = new Types.SignedDataBag();
+            var internalSignedDataBag = new Types.SignedDataBag(externalSignedDataBag.TransactionId);
             foreach (var externalSignedData in externalSignedDataBag.Values)
             {
                 internalSignedDataBag.Add(externalSignedData.Id, ToInternalSignedData(externalSignedData));

@@ -15,11 +15,37 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Conversion
     internal class OutputConverter
     {
         /// <summary>
-        /// Returned unchanged because the parameter and return type are the same enum.
+        /// The two enums share their values, so the reason is converted by value.
         /// </summary>
         public static TransactionCancelledReason ToExternalTransactionCancellReason(Core.Types.TransactionCancelledReason transactionCancellReason)
         {
-            return transactionCancellReason;
+            return (TransactionCancelledReason)transactionCancellReason;
+        }
+
+        /// <summary>
+        /// Nill and Expired, which only the hub sends, have no public counterpart and are reported
+        /// as SignerRequested.
+        /// </summary>
+        public static SessionClosedReason ToExternalSessionClosedReason(Core.Types.SessionClosedReason reason)
+        {
+            return reason == Core.Types.SessionClosedReason.Nill || reason == Core.Types.SessionClosedReason.Expired
+                ? SessionClosedReason.SignerRequested
+                : (SessionClosedReason)reason;
+        }
+
+        /// <summary>
+        /// NotSet and Unknown have no public counterpart and are reported as Error.
+        /// </summary>
+        public static SessionOpenCancelledReason ToExternalSessionOpenCancelledReason(Core.Types.SessionOpenCancelledReason reason)
+        {
+            return reason <= Core.Types.SessionOpenCancelledReason.Unknown
+                ? SessionOpenCancelledReason.Error
+                : (SessionOpenCancelledReason)reason;
+        }
+
+        public static SecureElementRetrieveCancelledReason ToExternalSecureElementRetrieveCancelledReason(Core.Types.SecureElementRetrieveCancelledReason reason)
+        {
+            return (SecureElementRetrieveCancelledReason)reason;
         }
 
         public static Options.RequestDisplayOptions ToExternalRequestDisplayOptions(Core.Types.Options.RequestDisplayOptions internalRequestDisplayOptions)

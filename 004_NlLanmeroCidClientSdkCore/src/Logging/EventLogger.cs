@@ -1,6 +1,5 @@
 using System;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Commands;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Subservice;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Logging
@@ -37,19 +36,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Logging
             var command = new LogCommand(new LogEntry(message, LogLevel.Error), SendLogEvent);
             // The log is not written on the caller's thread; this logger acts as the execution
             // info, so it runs single-threaded and is always allowed to execute.
-            _invocationService.Execute(command, info: this);
+            _invocationService.Execute(command, this);
         }
 
         public void LogError(string message, Exception exception)
         {
             var command = new LogCommand(new LogEntry(message, LogLevel.Error){Exception = exception}, SendLogEvent);
-            _invocationService.Execute(command, info: this);
+            _invocationService.Execute(command, this);
         }
 
         public void LogVerbose(string message)
         {
             var command = new LogCommand(new LogEntry(message, LogLevel.Verbose), SendLogEvent);
-            _invocationService.Execute(command, info: this);
+            _invocationService.Execute(command, this);
         }
 
         #endregion

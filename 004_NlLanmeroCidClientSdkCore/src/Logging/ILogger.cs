@@ -13,6 +13,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Logging
         void LogError(string message, Exception exception);
         void LogVerbose(string message);
 
-        LogLevel LogLevel { get; }
+        Sdk.LogLevel LogLevel { get; }
     }
 }

@@ -133,7 +133,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Logging
             RollLogFile(LogFilePath);
             try
             {
-                File.AppendAllText(LogFilePath, message + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(LogFilePath, message + System.Environment.NewLine, Encoding.UTF8);
             }
             catch
             {

@@ -5,14 +5,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
 {
     internal class Attribute
     {
-        internal Attribute()
+        public Attribute()
         {
             Values = new Dictionary<string, string>();
         }
 
-        internal string Type { get; set; } 
-        internal string URA { get; set; }
-        internal string Content { get; set; }
-        internal Dictionary<string, string> Values { get; private set; }
+        public string Type { get; set; } 
+        public string URA { get; set; }
+        public string Content { get; set; }
+        public Dictionary<string, string> Values { get; private set; }
     }
 }

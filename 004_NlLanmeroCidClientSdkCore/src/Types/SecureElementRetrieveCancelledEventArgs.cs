@@ -1,3 +1,5 @@
+using System;
+
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
 {
     /// <summary>
@@ -16,5 +18,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
         SessionNotOpen,
         Disconnected,
         Error
+    }
+
+    internal class SecureElementRetrieveCancelledEventArgs : EventArgs
+    {
+        public SecureElementRetrieveCancelledEventArgs(Guid sessionId, Guid invocationId, SecureElementRetrieveCancelledReason reason)
+        {
+            SessionId = sessionId;
+            InvocationId = invocationId;
+            Reason = reason;
+        }
+
+        public Guid SessionId { get; }
+
+        public Guid InvocationId { get; }
+
+        public SecureElementRetrieveCancelledReason Reason { get; }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
 {
     /// <summary>
@@ -16,5 +18,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
         ApplicationRequested,
         SecureElementRemoved,
         Expired
+    }
+
+    internal class SessionClosedEventArgs : EventArgs
+    {
+        public SessionClosedEventArgs(Guid sessionId, Guid invocationId, SessionClosedReason reason)
+        {
+            SessionId = sessionId;
+            InvocationId = invocationId;
+            Reason = reason;
+        }
+
+        public Guid SessionId { get; }
+
+        public Guid InvocationId { get; }
+
+        public SessionClosedReason Reason { get; }
     }
 }

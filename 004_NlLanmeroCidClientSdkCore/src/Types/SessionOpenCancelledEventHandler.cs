@@ -1,3 +1,5 @@
+using System;
+
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
 {
     /// <summary>
@@ -23,5 +25,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
         Disconnected,
         Error,
         Unauthorized
+    }
+
+    internal class SessionOpenCancelledEventArgs : EventArgs
+    {
+        public SessionOpenCancelledEventArgs(Guid sessionId, Guid invocationId, SessionOpenCancelledReason reason)
+        {
+            SessionId = sessionId;
+            InvocationId = invocationId;
+            Reason = reason;
+        }
+
+        public Guid SessionId { get; }
+
+        public Guid InvocationId { get; }
+
+        public SessionOpenCancelledReason Reason { get; }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
 {
     /// <summary>
@@ -12,5 +14,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
     {
         UnknownOrClosedSession = 1,
         Unsupported
+    }
+
+    internal class SessionRetrieveCancelledEventArgs : EventArgs
+    {
+        public SessionRetrieveCancelledEventArgs(Guid sessionId, Guid invocationId, SessionRetrieveCancelledReason reason)
+        {
+            SessionId = sessionId;
+            InvocationId = invocationId;
+            Reason = reason;
+        }
+
+        public Guid SessionId { get; }
+
+        public Guid InvocationId { get; }
+
+        public SessionRetrieveCancelledReason Reason { get; }
     }
 }

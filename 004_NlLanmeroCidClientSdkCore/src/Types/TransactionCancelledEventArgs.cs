@@ -1,3 +1,5 @@
+using System;
+
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
 {
     /// <summary>
@@ -6,7 +8,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
     internal delegate void TransactionCancelledEventHandler(object sender, TransactionCancelledEventArgs eventArgs);
 
     /// <summary>
-    /// Starts at 1, so the values run from 1 to 12 and a default 0 is not a valid reason.
+    /// Starts at 1, so the values run from 1 to 13 and a default 0 is not a valid reason.
     /// </summary>
     internal enum TransactionCancelledReason
     {
@@ -21,6 +23,23 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Types
         IncorrectRequestOptions,
         Unsupported,
         Disconnected,
-        Error
+        Error,
+        WrongPin
+    }
+
+    internal class TransactionCancelledEventArgs : EventArgs
+    {
+        public TransactionCancelledEventArgs(Guid sessionId, Guid transactionId, TransactionCancelledReason reason)
+        {
+            SessionId = sessionId;
+            TransactionId = transactionId;
+            Reason = reason;
+        }
+
+        public Guid SessionId { get; }
+
+        public Guid TransactionId { get; }
+
+        public TransactionCancelledReason Reason { get; }
     }
 }

@@ -22,7 +22,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
 
             InitializeFlagTranslations();
 
-            if (signatureValidationOptions.RevocationValidationType == RevocationValidationType.FileBased)
+            if (signatureValidationOptions.RevocationValidationType == RevocationValidationType.OfflineFile)
             {
                 _revocationInformationStore = new RevocationInformationStore();
                 _revocationInformationStore.Initialize(signatureValidationOptions.RevocationValidationDataPath);
@@ -45,7 +45,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
         {
             if (certificate == null)
             {
-                return new List<CertificateWarning> {CertificateWarning.GenericWarning};
+                return new List<CertificateWarning> {CertificateWarning.Invalid};
             }
             
             List<CertificateWarning> certificateWarnings;
@@ -66,11 +66,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                     case RevocationValidationType.Disabled:
                         options.RevocationCheckMechanism = RevocationCheckMechanism.Disabled;
                         break;
-                    case RevocationValidationType.FileBased:
+                    case RevocationValidationType.OfflineFile:
                         options.RevocationCheckMechanism = RevocationCheckMechanism.Offline;
                 
                         break;
-                    case RevocationValidationType.OnlineDetached:
+                    case RevocationValidationType.Online:
                         options.RevocationCheckMechanism = RevocationCheckMechanism.OnlineDetached;
                         break;
                     default:
@@ -89,11 +89,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                     case RevocationValidationType.Disabled:
                         options.RevocationCheckMechanism = RevocationCheckMechanism.Disabled;
                         break;
-                    case RevocationValidationType.FileBased:
+                    case RevocationValidationType.OfflineFile:
                         options.RevocationCheckMechanism = RevocationCheckMechanism.Offline;
 
                         break;
-                    case RevocationValidationType.OnlineDetached:
+                    case RevocationValidationType.Online:
                         options.RevocationCheckMechanism = RevocationCheckMechanism.OnlineAttached;
                         break;
                     default:
@@ -108,17 +108,17 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
 
             if (certificate.NotAfter.ToUniversalTime() < DateTime.UtcNow)
             {
-                certificateWarnings.Add(CertificateWarning.Expired);
+                certificateWarnings.Add(CertificateWarning.AfterValidTimeSpan);
             }
 
             if (certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow)
             {
-                certificateWarnings.Add(CertificateWarning.NotYetValid);
+                certificateWarnings.Add(CertificateWarning.BeforeValidTimeSpan);
             }
 
             if(SignatureValidationOptions.RevocationValidationType == RevocationValidationType.Disabled)
             {
-                certificateWarnings.Add(CertificateWarning.RevocationStatusUnknown);
+                certificateWarnings.Add(CertificateWarning.RevocationNotChecked);
             }
 
             if (options.RevocationCheckMechanism == RevocationCheckMechanism.Offline)
@@ -149,9 +149,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                     }
                     else
                     {
-                        if (!certificateWarnings.Contains(CertificateWarning.UntrustedRootCertificateAuthority))
+                        if (!certificateWarnings.Contains(CertificateWarning.NotTrusted))
                         {
-                            certificateWarnings.Add(CertificateWarning.UntrustedRootCertificateAuthority);
+                            certificateWarnings.Add(CertificateWarning.NotTrusted);
                         }
                         
                         if (_flagTranslations.ContainsKey(chainStatus.Status))
@@ -298,7 +298,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
         {
             switch (revocationValidationType)
             {
-                case RevocationValidationType.FileBased:
+                case RevocationValidationType.OfflineFile:
                     return X509RevocationMode.NoCheck;
                 case RevocationValidationType.Disabled:
                     return X509RevocationMode.NoCheck;
@@ -311,28 +311,28 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
         {
             _flagTranslations = new Dictionary<X509ChainStatusFlags, CertificateWarning>();
             
-            _flagTranslations.Add(X509ChainStatusFlags.NotTimeValid, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.NotTimeNested, CertificateWarning.UntrustedRootCertificateAuthority);
+            _flagTranslations.Add(X509ChainStatusFlags.NotTimeValid, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.NotTimeNested, CertificateWarning.NotTrusted);
             _flagTranslations.Add(X509ChainStatusFlags.Revoked, CertificateWarning.Revoked);
-            _flagTranslations.Add(X509ChainStatusFlags.NotSignatureValid, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.NotValidForUsage, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.UntrustedRoot, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.RevocationStatusUnknown, CertificateWarning.RevocationStatusUnknown);
-            _flagTranslations.Add(X509ChainStatusFlags.Cyclic, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.InvalidExtension, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.InvalidPolicyConstraints, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.InvalidBasicConstraints, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.InvalidNameConstraints, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.HasNotSupportedNameConstraint, CertificateWarning.GenericWarning);
-            _flagTranslations.Add(X509ChainStatusFlags.HasNotDefinedNameConstraint, CertificateWarning.GenericWarning);
-            _flagTranslations.Add(X509ChainStatusFlags.HasNotPermittedNameConstraint, CertificateWarning.GenericWarning);
-            _flagTranslations.Add(X509ChainStatusFlags.HasExcludedNameConstraint, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.CtlNotTimeValid, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.CtlNotSignatureValid, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.CtlNotValidForUsage, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.OfflineRevocation, CertificateWarning.RevocationStatusUnknown);
-            _flagTranslations.Add(X509ChainStatusFlags.NoIssuanceChainPolicy, CertificateWarning.UntrustedRootCertificateAuthority);
-            _flagTranslations.Add(X509ChainStatusFlags.PartialChain, CertificateWarning.UntrustedRootCertificateAuthority);
+            _flagTranslations.Add(X509ChainStatusFlags.NotSignatureValid, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.NotValidForUsage, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.UntrustedRoot, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.RevocationStatusUnknown, CertificateWarning.RevocationNotChecked);
+            _flagTranslations.Add(X509ChainStatusFlags.Cyclic, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.InvalidExtension, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.InvalidPolicyConstraints, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.InvalidBasicConstraints, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.InvalidNameConstraints, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.HasNotSupportedNameConstraint, CertificateWarning.Invalid);
+            _flagTranslations.Add(X509ChainStatusFlags.HasNotDefinedNameConstraint, CertificateWarning.Invalid);
+            _flagTranslations.Add(X509ChainStatusFlags.HasNotPermittedNameConstraint, CertificateWarning.Invalid);
+            _flagTranslations.Add(X509ChainStatusFlags.HasExcludedNameConstraint, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.CtlNotTimeValid, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.CtlNotSignatureValid, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.CtlNotValidForUsage, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.OfflineRevocation, CertificateWarning.RevocationNotChecked);
+            _flagTranslations.Add(X509ChainStatusFlags.NoIssuanceChainPolicy, CertificateWarning.NotTrusted);
+            _flagTranslations.Add(X509ChainStatusFlags.PartialChain, CertificateWarning.NotTrusted);
         }
     }
 }

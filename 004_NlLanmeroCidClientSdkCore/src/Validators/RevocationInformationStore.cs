@@ -39,7 +39,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                 return null;
             }
             // Kennelijk CRL niet aanwezig
-            return CertificateWarning.RevocationStatusUnknown;
+            return CertificateWarning.RevocationNotChecked;
         }
     }
 }

@@ -6,15 +6,15 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
   /// <summary>
   /// Requests details of the data entry with the given id.
   /// </summary>
-  internal sealed class RetrieveDataEntryDetailsCommand : CommandBase
+  internal sealed class DataEntrySubmittedCommand : CommandBase
   {
     #region Nested Types
 
-    public delegate void RetrieveDelegate(RetrieveDataEntryDetailsCommand command);
+    public delegate void RetrieveDelegate(DataEntrySubmittedCommand command);
 
     #endregion
 
-    public RetrieveDataEntryDetailsCommand(Guid id,
+    public DataEntrySubmittedCommand(Guid id,
       RetrieveDelegate handler)
     {
       this.Id = id;
