@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
@@ -61,7 +62,7 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
             // be null.
             if (sessionId != Guid.Empty && !sessionId.Equals(_sessionId))
             {
-                HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.WrongSessionId);
+                HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.SessionNotOpen);
                 return;
             }
 
@@ -74,21 +75,21 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
             // already open.
             if (_isInSession || sessionId.Equals(Guid.Empty))
             {
-                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.TransactionInProgress);
+                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.Error);
                 return;
             }
 
             if (certificate == null)
             {
                 _logger.LogError("Soft certificate, no certificate.");
-                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.SecureElementResetError);
+                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.SecureElementUnavailable);
                 return;
             }
 
             if (!certificate.HasPrivateKey)
             {
                 _logger.LogError("Soft certificate, no access to private key.");
-                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.SecureElementResetError);
+                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.SecureElementUnavailable);
                 return;
             }
 
@@ -107,14 +108,48 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
             HandleSessionOpened(_sessionId, invocationId, _secureELement);
         }
 
-        public override void OpenDetachedSession(Guid sessionId, Guid invocationId)
+        public override void OpenDetachedSession(Guid sessionId, Guid invocationId, string ura)
         {
-            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.TransactionInProgress);
+            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
+        }
+
+        public override void OpenAttachedSession(Guid sessionId, Guid invocationId, SecureString pin)
+        {
+            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
+        }
+
+        public override void CheckPin(Guid sessionId, Guid invocationId, SecureString pin)
+        {
+            HandlePinCheckVerified(sessionId, invocationId, false);
+        }
+
+        public override void SubmitSignedNonce(Guid sessionId, Guid invocationId, string signature, string nonce)
+        {
+            throw new NotSupportedException("SubmitSignedNonce");
+        }
+
+        public override void FetchDataEntries(Guid sessionId, Guid invocationId)
+        {
+            throw new NotSupportedException("FetchDataEntries");
+        }
+
+        public override void FetchDataEntry(Guid sessionId, Guid invocationId, Guid dataEntryId)
+        {
+            throw new NotSupportedException("FetchDataEntry");
+        }
+
+        public override void FetchDataEntry(Guid invocationId, Guid dataEntryId)
+        {
+            throw new NotSupportedException("FetchDataEntry");
+        }
+
+        public override void ProvideDiagnose(Dictionary<string, object> dictionary)
+        {
         }
 
         public override void RetrieveSession(Guid sessionId, Guid invocationId)
         {
-            HandleRetrieveSessionCancelled(sessionId, invocationId, SessionRetrieveCancelledReason.NoOpenSession);
+            HandleRetrieveSessionCancelled(sessionId, invocationId, SessionRetrieveCancelledReason.UnknownOrClosedSession);
         }
 
         /// <summary>
@@ -145,7 +180,15 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
 
         public override void SubmitBag(string userName, Guid invocationId, Guid transactionId, Client.Sdk.Core.Types.SignDataRequestBag signDataRequestBag)
         {
-            HandleTransactionCancelled(Guid.Empty, invocationId, transactionId, TransactionCancelledReason.NotSupported);
+            HandleTransactionCancelled(Guid.Empty, invocationId, transactionId, TransactionCancelledReason.Unsupported);
+        }
+
+        /// <summary>
+        /// A local submit comes from the DataManager, which listens only to the Internal events.
+        /// </summary>
+        public override void SubmitBag(Guid sessionId, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag, bool local)
+        {
+            HandleInternalTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.Unsupported);
         }
 
         public override bool CanExecute
@@ -155,7 +198,7 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
 
         public override ExecutionMode ExecutionMode
         {
-            get { return ExecutionMode.Trusted; }
+            get { return ExecutionMode.SingleThreaded; }
         }
 
         /// <summary>
@@ -166,41 +209,15 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
         {
             if (!_isInSession)
             {
-                HandleTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.NoOpenSession);
+                HandleTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.SessionNotOpen);
                 return;
             }
 
             if (!sessionId.Equals(_sessionId))
             {
-                HandleTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.NoOpenSession);
+                HandleTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.SessionNotOpen);
                 return;
             }
-
-            // The certificate's key is only used to locate its container. A new provider is opened
-            // below with type 24 (PROV_RSA_AES), because the signer needs that provider type to
-            // produce SHA-256 signatures. The cast throws if the key is not
-            // RSACryptoServiceProvider.
-            var rsaService = (RSACryptoServiceProvider)_certificate.PrivateKey;
-
-            var cspParameters = new CspParameters();
-            cspParameters.ProviderType = 24; // PROV_RSA_AES
-            cspParameters.KeyContainerName = rsaService.CspKeyContainerInfo.KeyContainerName;
-            cspParameters.KeyNumber = (int)rsaService.CspKeyContainerInfo.KeyNumber;
-
-            // The machine-store flag has to match the original container, or the lookup goes to
-            // the user store.
-            if (rsaService.CspKeyContainerInfo.MachineKeyStore)
-            {
-                cspParameters.Flags = CspProviderFlags.UseMachineKeyStore;
-            }
-
-            // UseExistingKey makes the constructor fail when the container is missing, so it never
-            // creates a new key.
-            cspParameters.Flags |= CspProviderFlags.UseExistingKey;
-
-            rsaService = new RSACryptoServiceProvider(cspParameters);
-
-            var signer = new RSAPKCS1SignatureFormatter(rsaService);
 
             // This throws when the bag is null or empty. The throw happens outside the try, so no
             // cancellation is reported for those inputs.
@@ -213,17 +230,10 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
                     var raw = Convert.FromBase64String(ReadData(signDataRequest));
                     // Only the exact string "sha-1" selects SHA-1. Any other value, including a
                     // different case or null, signs with SHA-256.
-                    if (signDataRequestBag.HashAlgorithm == "sha-1")
-                    {
-                        signer.SetHashAlgorithm(typeof(SHA1Managed).FullName);
-                    }
-                    else
-                    {
-                        signer.SetHashAlgorithm(typeof(SHA256Managed).FullName);
-                    }
+                    var hashAlgorithm = signDataRequestBag.HashAlgorithm == "sha-1" ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256;
                     // The data is taken as an already computed hash of the chosen algorithm. For
                     // SHA-256 it must be exactly 32 bytes, and for SHA-1 exactly 20 bytes.
-                    var signature = signer.CreateSignature(raw);
+                    var signature = _certificate.GetRSAPrivateKey().SignHash(raw, hashAlgorithm, RSASignaturePadding.Pkcs1);
 
                     var signedData = new SignedData(Guid.NewGuid(), signDataRequest.Id, Convert.ToBase64String(signature), signDataRequest.ReferenceId);
 
@@ -235,7 +245,7 @@ namespace Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway
                     // in the loop are discarded.
                     _logger.LogError("PerformCryptoOperation : " + e);
 
-                    HandleTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.InternalError);
+                    HandleTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.Error);
                     return;
                 }
             }
