@@ -13,7 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Microsoft.AspNet.SignalR.Client;
-using Nl.Lanmero.Cid.Client.Sdk;
+using CertificateWarning = Nl.Lanmero.Cid.Client.Sdk.CertificateWarning;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
@@ -152,9 +152,12 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
                     {"groupId", _groupId.ToString()}
                 });
 
-            // The client certificate is presented on every connection, including the ones rebuilt
-            // by Reset.
-            hubConnection.AddClientCertificate(_clientCertificate);
+            // The client certificate, when there is one, is presented on every connection,
+            // including the ones rebuilt by Reset.
+            if (_clientCertificate != null)
+            {
+                hubConnection.AddClientCertificate(_clientCertificate);
+            }
             hubConnection.TraceLevel = TraceLevels.All;
             // Critical traces request a reset. Alive traces feed the silence check in the monitor.
             TraceListener traceListener =  new TraceListener(_logger);
@@ -411,26 +414,26 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
             {
                 switch (certificateWarning)
                 {
-                    case CertificateWarning.CertificateTypeMismatchCertificateAuthority:
+                    case CertificateWarning.AfterValidTimeSpan:
                         result = false;
                         break;
-                    case CertificateWarning.CertificateTypeMismatchTrustedThirdParty:
+                    case CertificateWarning.BeforeValidTimeSpan:
                         result = false;
                         break;
-                    case CertificateWarning.NameMismatch:
+                    case CertificateWarning.Invalid:
                         result = false;
                         break;
-                    case CertificateWarning.PolicyError:
+                    case CertificateWarning.Revoked:
                         result = false;
                         break;
-                    case CertificateWarning.RevocationError:
+                    case CertificateWarning.RevocationNotChecked:
                         // Revocation problems block only when revocation checking is enabled and
                         // the host is not the one named here.
-                        if (_revocationValidationType != RevocationValidationType.None && 
+                        if (_revocationValidationType != RevocationValidationType.Disabled && 
                             _uri.Host.ToLowerInvariant() != "signing-host-01.example")
                             result = false;
                         break;
-                    case CertificateWarning.TrustError:
+                    case CertificateWarning.NotTrusted:
                         result = false;
                         break;
                 }
@@ -599,7 +602,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
             // called.
             if (sessionId == Guid.Empty)
             {
-                HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.WrongSessionIdValue);
+                HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.SessionNotOpen);
                 return;
             }
             Task<Guid> task = _hubProxy.Invoke<Guid>("FetchSecureElement", sessionId, invocationId);
@@ -640,7 +643,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
 
         public override void OpenAttachedSession(Guid sessionId, Guid secureElementId, SecureString pin)
         {
-            HandleSessionOpenCancelled(sessionId, Guid.NewGuid(), SessionOpenCancelledReason.NoSecureElementWithSupportedVersion);
+            HandleSessionOpenCancelled(sessionId, Guid.NewGuid(), SessionOpenCancelledReason.Unsupported);
         }
 
         public event NonceInformationRetrievedEventHandler NonceInformationRetrieved;
@@ -686,7 +689,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
 
         public override bool CanExecute => _hubConnection?.State == ConnectionState.Connected;
 
-        public override ExecutionMode ExecutionMode => ExecutionMode.Connected;
+        public override ExecutionMode ExecutionMode => ExecutionMode.SingleThreaded;
 
         public override void SubmitBag(Guid sessionId, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag)
         {
@@ -808,7 +811,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
         /// <param name="certificate">Certificate of attached signer.</param>
         public override void OpenAttachedSession(Guid sessionId, Guid invocationId, X509Certificate2 certificate)
         {
-            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.NoSecureElementWithSupportedVersion);
+            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
         }
 
         public override void FetchDataEntries(Guid sessionId, Guid invocationId)
