@@ -463,7 +463,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             if (null == fieldTuple)
                 return false;
 
-            return fieldTuple.Item1.Contains("2.5.4.97");
+            return fieldTuple.Item1.Contains("2.5.4.97") || fieldTuple.Item1.Contains("organizationIdentifier");
         }
 
         /// <summary>
@@ -484,7 +484,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
         private static Tuple<string, string> ConvertOrganizationName(Tuple<string, string> organizationTuple)
         {
             // Remove the OID, the prefix
-            var name = organizationTuple.Item1.Replace("OID.", string.Empty);
+            var name = organizationTuple.Item1.Replace("OID.", string.Empty).Replace("organizationIdentifier", "2.5.4.97");
 
             // Convert into an UTF8 byte array
             var data = Encoding.UTF8.GetBytes(organizationTuple.Item2);

@@ -289,12 +289,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
                 return false;
             }
 
-            return fieldTuple.Item1.Contains("2.5.4.97");
+            return fieldTuple.Item1.Contains("2.5.4.97") || fieldTuple.Item1.Contains("organizationIdentifier");
         }
 
         private static Tuple<string, string> ConvertOrganizationName(Tuple<string, string> organizationTuple)
         {
-            var labelName = organizationTuple.Item1.Replace("OID.", string.Empty);
+            var labelName = organizationTuple.Item1.Replace("OID.", string.Empty).Replace("organizationIdentifier", "2.5.4.97");
             var organizationNameBytes = System.Text.Encoding.UTF8.GetBytes(organizationTuple.Item2);
             // Example: for value "AB" this gives "#0C024142", with 0C as the tag, 02 as the byte
             // length and 4142 as the UTF-8 bytes. A length above 255 produces more than two hex
