@@ -12,7 +12,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
     public class Configuration
     {
         /// <summary>
-        /// With this overload, logging defaults to minimal level on the console, with empty path
+        /// With this overload, logging defaults to the Error level on the event target, with empty path
         /// and file prefix. Guid.Empty in GroupId stands for "no group".
         /// </summary>
         public Configuration(
@@ -28,9 +28,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             Url = url;
             ClientCertificate = clientCertificate;
             ApplicationName = applicationName;
-            LogLevel = LogLevel.Minimal;
+            LogLevel = LogLevel.Error;
             LogPath = string.Empty;
-            LogTarget = LogTarget.Console;
+            LogTarget = LogTarget.Event;
             LogFilePrefix = string.Empty;
             GroupId = Guid.Empty;
             // Null is allowed here and is stored as given, not replaced with an empty collection.
@@ -52,9 +52,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             Url = url;
             ClientCertificate = clientCertificate;
             ApplicationName = applicationName;
-            LogLevel = LogLevel.Minimal;
+            LogLevel = LogLevel.Error;
             LogPath = string.Empty;
-            LogTarget = LogTarget.Console;
+            LogTarget = LogTarget.Event;
             LogFilePrefix = string.Empty;
             GroupId = groupId;
             TrustedCertificates = trustedCertificates;

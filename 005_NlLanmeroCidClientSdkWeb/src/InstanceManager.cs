@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Actors;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Algorithms;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
@@ -14,6 +13,7 @@ using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest;
 using Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway;
+using ServiceProxy = Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.ServiceProxy;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Web
 {
@@ -186,18 +186,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         // environments for every instance.
                         _environments = environments;
 
-                        // Revocation checking is passed as Skip here whatever the configuration
+                        // Revocation checking is passed as Disabled here whatever the configuration
                         // holds.
                         var serviceProxyFactory = new ServiceProxyFactory(
                             logger,
                             configuration.ApplicationName,
                             certificateValidator,
                             chainCache,
-                            global::Nl.Lanmero.Cid.Client.Sdk.Options.RevocationValidationType.Skip,
+                            global::Nl.Lanmero.Cid.Client.Sdk.Options.RevocationValidationType.Disabled,
                             configuration.GroupId,
                             _environments,
                             diagnoseProvider,
-                            configuration.ClientCertificate);
+                            configuration.ClientCertificate,
+                            configuration.EnableCsp);
                         _serviceProxyFactoryDictionary.Add(instanceName, serviceProxyFactory);
 
                         var sessionClient = new SessionClient(invocationService,
@@ -205,6 +206,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                             certificateValidator,
                             serviceProxyFactory);
                         _sessionClientDictionary.Add(instanceName, sessionClient);
+
+                        // SessionClient subscribes the transaction client's handlers to every
+                        // proxy it builds, so both are created and linked here.
+                        var transactionClient = new TransactionClient(invocationService, logger);
+                        _transactionClientDictionary.Add(instanceName, transactionClient);
+                        sessionClient.TransactionClient = transactionClient;
+                        transactionClient.SessionClient = sessionClient;
                     }
                     else
                     {
@@ -230,7 +238,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             {
                 case LogTarget.File:
                     return new FileLogger(conf.LogLevel, conf.LogPath, svc, conf.LogFilePrefix);
-                case LogTarget.Eventlog:
+                case LogTarget.Event:
                     return new EventLogger(conf.LogLevel, svc, conf.LogEventHandler);
                 default:
                     throw new ArgumentException("Unknown LogTarget '" + conf.LogTarget + "'");
@@ -276,7 +284,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         logger.LogVerbose($"Validation Configuration: {configuration.SignatureValidationOptions.RevocationValidationType}");
                         // The data path only matters for the cache-based revocation mode, so it is
                         // logged only then.
-                        if (configuration.SignatureValidationOptions.RevocationValidationType == global::Nl.Lanmero.Cid.Client.Sdk.Options.RevocationValidationType.UseCache)
+                        if (configuration.SignatureValidationOptions.RevocationValidationType == global::Nl.Lanmero.Cid.Client.Sdk.Options.RevocationValidationType.OfflineFile)
                         {
                             logger.LogVerbose("Validation configuration path: " + configuration.SignatureValidationOptions.RevocationValidationDataPath);
                         }
@@ -475,8 +483,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                 if (!_configurationDictionary.ContainsKey(InstanceName))
                     throw new InvocationException("The instance manager is not initialized.");
 
-                // The transaction client is created lazily on first access, with the same
-                // double-checked locking as initialization.
+                // InitializeClient creates the transaction client; otherwise it is created on
+                // first access, with the same double-checked locking as initialization.
                 if (!_transactionClientDictionary.ContainsKey(InstanceName))
                 {
                     lock (Lock)

@@ -8,9 +8,9 @@ using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
-using Nl.Lanmero.Cid.Sdk.SoftCertificate.Gateway;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal;
+using ServiceProxy = Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal.ServiceProxy;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Web
 {
@@ -26,7 +26,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         private readonly Guid _groupId;
         private readonly RevocationValidationType _revocationValidationType;
         private Dictionary<string, Environment> _environments;
-        private IDiagnoseProvider _diagnoseProvider;
+        private Core.Diagnose.IDiagnoseProvider _diagnoseProvider;
+        private readonly X509Certificate2 _certificate;
+        private readonly bool _enableCsp;
         private readonly List<IServiceProxy> _serviceProxies = new List<IServiceProxy>();
 
         internal ServiceProxyFactory(ILogger logger,
@@ -36,8 +38,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                                      RevocationValidationType revocationValidationType,
                                      Guid groupId,
                                      Dictionary<string, Environment> environments,
-                                     IDiagnoseProvider diagnoseProvider,
-                                     X509Certificate2 certificate)
+                                     Core.Diagnose.IDiagnoseProvider diagnoseProvider,
+                                     X509Certificate2 certificate,
+                                     bool enableCsp)
         {
             _logger = logger;
             _applicationName = applicationName;
@@ -47,6 +50,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             _revocationValidationType = revocationValidationType;
             _environments = environments;
             _diagnoseProvider = diagnoseProvider;
+            _certificate = certificate;
+            _enableCsp = enableCsp;
         }
 
         public IServiceProxy Construct(string environmentCode)
@@ -60,15 +65,16 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
 
             IServiceProxy value;
 
-            // Only Signal gets the real-time proxy; every other protocol value falls through to
-            // the REST signer proxy.
-            if (environment.Protocol == Protocol.Signal)
+            // Only SIGNAL gets the real-time proxy; every other protocol value falls through to
+            // the REST signer proxy. With CSP the proxy takes the card's certificate itself.
+            var certificate = _enableCsp ? null : _certificate;
+            if (environment.Protocol == Protocol.SIGNAL)
             {
-                value = new ServiceProxy(environment.Url, (X509Certificate2)null, _logger, _applicationName, true, _certificateValidator, _chainCache, _revocationValidationType, _groupId);
+                value = new ServiceProxy(environment.Url, certificate, _logger, _applicationName, _enableCsp, _certificateValidator, _chainCache, _revocationValidationType, _groupId);
             }
             else
             {
-                value = new SignerServiceProxy(environment.Url, (X509Certificate2)null, _logger, _applicationName, true, _certificateValidator, _chainCache, _revocationValidationType, _groupId);
+                value = new SignerServiceProxy(environment.Url, certificate, _logger, _applicationName, _enableCsp, _certificateValidator, _chainCache, _revocationValidationType, _groupId);
             }
 
             _diagnoseProvider.Add(value);
