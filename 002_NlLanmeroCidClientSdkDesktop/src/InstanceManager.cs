@@ -173,7 +173,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                             case LogTarget.File:
                                 _logger = new FileLogger(configuration.LogLevel, configuration.LogPath, _loggingService, configuration.LogFilePrefix);
                                 break;
-                            case LogTarget.EventLog:
+                            case LogTarget.Event:
                                 _logger = new EventLogger(configuration.LogLevel, _loggingService, configuration.LogEventHandler);
                                 break;
                             default:
@@ -197,10 +197,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                         var certificateParser = new DefaultCertificateParser();
 
                         //Enabler
-                        if (enabler == null)
-                            _enabler = new EnablerWrapper(false);
-                        else
-                            _enabler = enabler as IEnabler;
+                        _enabler = enabler as IEnabler ?? new EnablerWrapper(false);
                         //Servicelayery
 
                         ITokenHashAlgorithm token1AlgorithmSha1 = new Token1Sha1HashAlgorithm();
@@ -255,13 +252,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                         _diagnoseProvider = new Core.DiagnoseProvider(_invocationService, _coreDiagnoseProviders);
 
                         var dataEntryStore = new MemoryDataEntryStore();
-                        // Only the assemblers, the entry store and the signature validators are
-                        // supplied; every other dependency is passed as null.
-                        _dataManager = new DataManager(null, null, null, profileAssemblers, null, null, null, null, dataEntryStore, tokenSignatureValidators);
+                        // There is no proxy for data entries, so DataManager answers them cancelled
+                        // with Error through the invocation service.
+                        _dataManager = new DataManager(null, _invocationService, null, profileAssemblers, null, null, null, _logger, dataEntryStore, tokenSignatureValidators);
 
                         // The start runs in the background and is not awaited, so Initialize
-                        // returns before the proxy has started, and any exception from Start stays
-                        // inside the task.
+                        // returns before the proxy has started; Start catches and logs its own
+                        // exceptions.
                         Task.Factory.StartNew(() => _serviceProxy.Start(invocationId));
                         return;
                     }

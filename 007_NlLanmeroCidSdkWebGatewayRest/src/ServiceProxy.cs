@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
@@ -20,8 +19,11 @@ using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Session;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Sessions;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction;
 using Attribute = Nl.Lanmero.Cid.Client.Sdk.Core.Types.Attribute;
+using DataEntry = Nl.Lanmero.Cid.Client.Sdk.DataEntry;
 using SessionClosedReason = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SessionClosedReason;
 using SignedData = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignedData;
+using SignDataRequestBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignDataRequestBag;
+using SignerClientCertificate = Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Session.ClientCertificate;
 
 namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 {
@@ -114,7 +116,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                         break;
 
                     case Session.SessionClosedReason.Disconnected:
-                        closeReason = SessionClosedReason.ConnectionLost;
+                        closeReason = SessionClosedReason.Disconnected;
                         break;
 
                     case Session.SessionClosedReason.Expired:
@@ -137,22 +139,22 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                 var sessionOpenCancelled = JsonSerializer.Deserialize<SessionOpenFailedResponse>(jsonString, _jsonSerializerOptions);
                 if (sessionOpenCancelled == null)
                     return;
-                // AutoReject is the fallback for Closed, Open, Opening, Accepting and any status
+                // Unknown is the fallback for Closed, Open, Opening, Accepting and any status
                 // not listed.
-                var sessionOpenCancelledReason = SessionOpenCancelledReason.AutoReject;
+                var sessionOpenCancelledReason = SessionOpenCancelledReason.Unknown;
 
                 switch (sessionOpenCancelled.Status)
                 {
                     case Session.SessionStatus.Cancelled:
-                        sessionOpenCancelledReason = SessionOpenCancelledReason.SignerRejected;
+                        sessionOpenCancelledReason = SessionOpenCancelledReason.SignerCancelled;
                         break;
                     case Session.SessionStatus.Closed:
                         break;
                     case Session.SessionStatus.Disconnected:
-                        sessionOpenCancelledReason = SessionOpenCancelledReason.ConnectionError;
+                        sessionOpenCancelledReason = SessionOpenCancelledReason.Disconnected;
                         break;
                     case Session.SessionStatus.Expired:
-                        sessionOpenCancelledReason = SessionOpenCancelledReason.Timeout;
+                        sessionOpenCancelledReason = SessionOpenCancelledReason.TimedOut;
                         break;
                     case Session.SessionStatus.Open:
                         break;
@@ -170,24 +172,24 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                 if (transactionFailed == null)
                     return;
                 // Success-like statuses (ValidSignature, Responded, Signed, Stopped, SessionOpen)
-                // keep UnknownReason, because this branch only runs for a failure event.
-                var transactionCancelledReason = TransactionCancelledReason.UnknownReason;
+                // keep Error, because this branch only runs for a failure event.
+                var transactionCancelledReason = TransactionCancelledReason.Error;
                 switch (transactionFailed.Status)
                 {
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.Cancelled:
-                        transactionCancelledReason = TransactionCancelledReason.SignerRejected;
+                        transactionCancelledReason = TransactionCancelledReason.SignerCancelled;
                         break;
 					case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.InvalidSignature:
-						transactionCancelledReason = TransactionCancelledReason.InvalidSignature;
+						transactionCancelledReason = TransactionCancelledReason.IncorrectSignature;
 						break;
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.Expired:
-                        transactionCancelledReason = TransactionCancelledReason.Timeout;
+                        transactionCancelledReason = TransactionCancelledReason.TimedOut;
                         break;
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.Rejected:
-                        transactionCancelledReason = TransactionCancelledReason.SignerRejected;
+                        transactionCancelledReason = TransactionCancelledReason.SignerCancelled;
                         break;
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.SessionClosed:
-                        transactionCancelledReason = TransactionCancelledReason.SessionClosed;
+                        transactionCancelledReason = TransactionCancelledReason.SessionNotOpen;
                         break;
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.UnknownSigner:
                         transactionCancelledReason = TransactionCancelledReason.UnknownSigner;
@@ -203,7 +205,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.SessionOpen:
                         break;
                     case global::Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction.SignRequestStatus.SessionUnknownOrClosed:
-                        transactionCancelledReason = TransactionCancelledReason.SessionClosed;
+                        transactionCancelledReason = TransactionCancelledReason.SessionNotOpen;
                         break;
                 }
 
@@ -276,23 +278,23 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     public override bool IsSecureElementInserted
     {
-        get { throw new NotImplementedException(); }
+        get { return false; }
     }
 
     public override bool IsSecureElementReady
     {
-        get { throw new NotImplementedException(); }
+        get { return false; }
     }
 
     /// <summary>
-    /// An empty session id is cancelled with NoSession without any HTTP call. Any non-success HTTP
-    /// status is reported as Timeout, whatever the real cause.
+    /// An empty session id is cancelled with SessionNotOpen without any HTTP call. Any non-success
+    /// HTTP status is reported as TimedOut, whatever the real cause.
     /// </summary>
     public override void RetrieveSecureElement(Guid sessionId, Guid invocationId)
     {
         if (sessionId == Guid.Empty)
         {
-            HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.NoSession);
+            HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.SessionNotOpen);
             return;
         }
 
@@ -301,7 +303,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         if (!response.IsSuccessStatusCode)
         {
             _logger.LogError($"RetrieveSecureElement({sessionId}) ResponseContent: {content}");
-            this.HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.Timeout);
+            this.HandleSecureElementRetrieveCancelled(sessionId, invocationId, SecureElementRetrieveCancelledReason.TimedOut);
             return;
         }
 
@@ -340,11 +342,11 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     /// <summary>
     /// Attached sessions are not supported over REST and are always cancelled with
-    /// OpenAttachMissingCertificate.
+    /// Unsupported.
     /// </summary>
     public override void OpenAttachedSession(Guid sessionId, Guid invocationId, SecureString pin)
     {
-        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.OpenAttachMissingCertificate);
+        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
     }
 
     /// <summary>
@@ -374,14 +376,14 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         {
             _logger.LogError($"OpenDetachedSession ({sessionId}) ResponseContent: {content}");
             // The service error code is found by substring match on the raw body, so any response
-            // text containing it maps to OperatorNotAuthorized.
+            // text containing it maps to Unauthorized.
             if (content.Contains(OperatorNotAuthorized))
             {
-                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.OperatorNotAuthorized);
+                HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unauthorized);
             }
             else
             {
-                HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.OpenDetachedInitializationProblem);
+                HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Error);
             }
             return;
         }
@@ -393,7 +395,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     public override void OpenAttachedSession(Guid sessionId, Guid invocationId, X509Certificate2 certificate)
     {
-        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.OpenAttachMissingCertificate);
+        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
     }
 
 
@@ -414,14 +416,14 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     public override void SubmitBag(Guid sessionId, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag)
 	{
-		// The caller's bag is changed in place: a Sign key-usage filter is sent as ClientAuth with
-		// a nonrepudiation property. The block after the POST undoes this so the caller sees its
+		// The caller's bag is changed in place: a NonRepudiation key-usage filter is sent as
+		// ClientAuthentication with a nonrepudiation property. The block after the POST undoes this so the caller sees its
 		// original options. That undo only runs if the POST and the read return. If they throw,
 		// the bag stays changed. If the caller's PropertyBag already held nonrepudiation, Add
 		// throws.
-		if (signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.Sign)
+		if (signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.NonRepudiation)
 		{
-			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.ClientAuth;
+			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.ClientAuthentication;
 			signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag.Add("nonrepudiation", "true");
 		}
 
@@ -431,19 +433,19 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         var content = response.Content.ReadAsStringAsync().Result;
 
 		// This block also removes a nonrepudiation entry of "true" that the caller set itself, and
-		// in that case resets the filter to Sign.
+		// in that case resets the filter to NonRepudiation.
 		if (signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag.ContainsKey("nonrepudiation") && 
 			signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag["nonrepudiation"] == "true")
 		{
 			signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag.Remove("nonrepudiation");
-			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.Sign;
+			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiation;
 		}
 
 		// On success nothing is raised here. The result arrives later as a transaction finished or
 		// failed event.
 		if (!response.IsSuccessStatusCode)
         {
-			HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.SubmitTransactionProblem);
+			HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Error);
 			_logger.LogError($"SubitBag ({invocationId}|{sessionId}|{transactionId}) ResponseContent: {content}");
             return;
         }
@@ -468,9 +470,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 	/// </summary>
 	public override void SubmitBag(string signerUserName, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag)
 	{
-		if (signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.Sign)
+		if (signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.NonRepudiation)
 		{
-			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.ClientAuth;
+			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.ClientAuthentication;
 			signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag.Add("nonrepudiation", "true");
 		}
 
@@ -483,13 +485,13 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 			signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag["nonrepudiation"] == "true")
 		{
 			signDataRequestBag.RequestOptions.SignatureOptions.PropertyBag.Remove("nonrepudiation");
-			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.Sign;
+			signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiation;
 		}
 
 		if (!response.IsSuccessStatusCode)
         {	
 			_logger.LogError($"SubitBag ({invocationId}|{signerUserName}|{transactionId}) ResponseContent: {content}");
-			HandleTransactionCancelled(Guid.Empty, transactionId, TransactionCancelledReason.SubmitTransactionProblem);
+			HandleTransactionCancelled(Guid.Empty, transactionId, TransactionCancelledReason.Error);
 			return;
         }
         JsonSerializer.Deserialize<Dictionary<string, Guid>>(content, _jsonSerializerOptions);
@@ -518,7 +520,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         if (!response.IsSuccessStatusCode)
         {
             _logger.LogError($"SubmitSignedNonce ({sessionId}) ResponseContent: {content}");
-            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.OpenDetachedInitializationProblem);
+            HandleSessionOpenCancelled(sessionId, invocationId, SessionOpenCancelledReason.Error);
             return;
         }
         HandleSessionSigned(sessionId, invocationId, nonce, DateTime.UtcNow);
@@ -535,7 +537,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         if (!response.IsSuccessStatusCode)
         {
             _logger.LogError($"RetrieveSession ({sessionId}) ResponseContent: {content}");
-            HandleRetrieveSessionCancelled(sessionId, invocationId, SessionRetrieveCancelledReason.Timeout);
+            HandleRetrieveSessionCancelled(sessionId, invocationId, SessionRetrieveCancelledReason.UnknownOrClosedSession);
             return;
         }
         var sessionOpenedResponse = JsonSerializer.Deserialize<SessionOpenedResponse>(content, _jsonSerializerOptions);
@@ -575,7 +577,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     public override ExecutionMode ExecutionMode
     {
-        get { return ExecutionMode.RemoteMiddleware; }
+        get { return ExecutionMode.SingleThreaded; }
     }
 
     #region No longer necessary

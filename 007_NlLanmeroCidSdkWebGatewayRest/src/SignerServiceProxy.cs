@@ -12,27 +12,11 @@ using TransactionCancelledReason = Nl.Lanmero.Cid.Client.Sdk.Core.Types.Transact
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction;
 using System.Text;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
-using AdditionalTrustedIssuersBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.AdditionalTrustedIssuersBag;
-using AllowedSignersBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.AllowedSignersBag;
-using Certificate = Nl.Lanmero.Cid.Client.Sdk.Core.Types.Certificate;
-using CertificateCollection = Nl.Lanmero.Cid.Client.Sdk.Core.Types.CertificateCollection;
-using CertificateFilter = Nl.Lanmero.Cid.Client.Sdk.Core.Types.CertificateFilter;
-using CertificateMetadataItem = Nl.Lanmero.Cid.Client.Sdk.Core.Types.CertificateMetadataItem;
-using DataEntryAttribute = Nl.Lanmero.Cid.Client.Sdk.Core.Types.DataEntryAttribute;
-using DataEntryAttributeBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.DataEntryAttributeBag;
-using DataValidatorBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.DataValidatorBag;
-using ExecutionInfo = Nl.Lanmero.Cid.Client.Sdk.Core.Types.ExecutionInfo;
 using NonceInformation = Nl.Lanmero.Cid.Client.Sdk.Core.Types.NonceInformation;
 using SecureElement = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SecureElement;
-using SignatureOptions = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignatureOptions;
-using SignDataRequest = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignDataRequest;
 using SignDataRequestBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignDataRequestBag;
-using SignedData = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignedData;
 using SignedDataBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SignedDataBag;
-using DataEntry = Nl.Lanmero.Cid.Client.Sdk.Core.Types.DataEntry;
-using DataEntryBag = Nl.Lanmero.Cid.Client.Sdk.Core.Types.DataEntryBag;
 using SessionOpenCancelledReason = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SessionOpenCancelledReason;
-using TransactionStoppedReason = Nl.Lanmero.Cid.Client.Sdk.Core.Types.TransactionStoppedReason;
 using SessionClosedReason = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SessionClosedReason;
 using SessionRetrieveCancelledReason = Nl.Lanmero.Cid.Client.Sdk.Core.Types.SessionRetrieveCancelledReason;
 using System.Text.Json;
@@ -83,7 +67,7 @@ internal class SignerServiceProxy : WebServiceProxyBase, Client.Sdk.Core.Types.I
         if (resultBag.RequestOptions.SignatureOptions.PropertyBag.ContainsKey("nonrepudiation") &&
             resultBag.RequestOptions.SignatureOptions.PropertyBag["nonrepudiation"] == "true") {
             resultBag.RequestOptions.SignatureOptions.PropertyBag.Remove("nonrepudiation");
-            resultBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiationRequired;   
+            resultBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiation;   
         }
 
         // Session and transaction ids are copied so that a signed or rejected result can later be
@@ -140,46 +124,46 @@ internal class SignerServiceProxy : WebServiceProxyBase, Client.Sdk.Core.Types.I
             case EventResponseType.SessionClosedResponse:
                 SessionClosedResponse? sessionClosedResponse = System.Text.Json.JsonSerializer.Deserialize<SessionClosedResponse>(json, _jsonSerializerOptions)!;
                 if (sessionClosedResponse == null) { return; }
-                HandleSessionClosed(sessionClosedResponse.SessionId, Guid.NewGuid(), sessionClosedResponse.Reason);
+                HandleSessionClosed(sessionClosedResponse.SessionId, Guid.NewGuid(), (SessionClosedReason)sessionClosedResponse.Reason);
                 break;
 
             case EventResponseType.TransactionFailedResponse:
                 TransactionFailedResponse? transactionFailedResponse = System.Text.Json.JsonSerializer.Deserialize<TransactionFailedResponse>(json, _jsonSerializerOptions)!;
                 if (transactionFailedResponse == null) { return; }
 
-                // Statuses with no specific mapping keep Unknown, so a cancellation event is still
-                // raised for every failed response that deserializes. Rejected and Cancelled both
-                // become Canceled. An unknown signer is reported to the client as UserDeclined.
-                var reason = TransactionCancelledReason.Unknown;
+                // Statuses with no specific mapping keep Error, so a cancellation event is still
+                // raised for every failed response that deserializes. Rejected, Cancelled and an
+                // unknown signer all become SignerCancelled.
+                var reason = TransactionCancelledReason.Error;
                 var status = transactionFailedResponse.Status;
                 switch (status)
                 {
                     case SignRequestStatus.Rejected:
                     case SignRequestStatus.Cancelled:
-                        reason = TransactionCancelledReason.Canceled;
+                        reason = TransactionCancelledReason.SignerCancelled;
                         break;
                     
                     case SignRequestStatus.Expired:
-                        reason = TransactionCancelledReason.Expired;
+                        reason = TransactionCancelledReason.TimedOut;
                         break;
                     
                     case SignRequestStatus.Stopped:
-                        reason = TransactionCancelledReason.Unknown;
+                        reason = TransactionCancelledReason.Error;
                         break;
                     
                     case SignRequestStatus.InvalidSignature:
-                        reason = TransactionCancelledReason.InvalidSignature;
+                        reason = TransactionCancelledReason.IncorrectSignature;
                         break;
                     
                     case SignRequestStatus.UnknownSigner:
-                        reason = TransactionCancelledReason.UserDeclined;
+                        reason = TransactionCancelledReason.SignerCancelled;
                         break;
                         
-                    // Both session-related statuses collapse into SessionLost, so listeners cannot
+                    // Both session-related statuses collapse into SessionNotOpen, so listeners cannot
                     // tell a closed session from an unknown one.
                     case SignRequestStatus.SessionClosed:
                     case SignRequestStatus.SessionUnknownOrClosed:
-                        reason = TransactionCancelledReason.SessionLost;
+                        reason = TransactionCancelledReason.SessionNotOpen;
                         break;
                     
                     case SignRequestStatus.SessionOpen:
@@ -225,26 +209,26 @@ internal class SignerServiceProxy : WebServiceProxyBase, Client.Sdk.Core.Types.I
 
     /// <summary>
     /// The gateway offers no secure-element retrieval or session opening. Each request is answered
-    /// at once with a NotSupported cancellation for the same session and invocation ids.
+    /// at once with an Unsupported cancellation for the same session and invocation ids.
     /// </summary>
     public override void RetrieveSecureElement(Guid sessionId, Guid invocationId)
     {
-        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.NotSupported);
+        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
     }
 
     public override void OpenAttachedSession(Guid sessionId, Guid invocationId, SecureString pin)
     {
-        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.NotSupported);
+        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
     }
 
     public override void OpenDetachedSession(Guid sessionId, Guid invocationId, string ura)
     {
-        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.NotSupported);
+        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
     }
 
     public override void OpenAttachedSession(Guid sessionId, Guid invocationId, X509Certificate2 certificate)
     {
-        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.NotSupported);
+        HandleSessionCancelled(sessionId, invocationId, SessionOpenCancelledReason.Unsupported);
     }
 
     /// <summary>
@@ -288,11 +272,11 @@ internal class SignerServiceProxy : WebServiceProxyBase, Client.Sdk.Core.Types.I
     }
 
     /// <summary>
-    /// Session retrieval is always answered with an Unknown cancellation.
+    /// Session retrieval is always answered with an Unsupported cancellation.
     /// </summary>
     public override void RetrieveSession(Guid sessionId, Guid invocationId)
     {
-        HandleRetrieveSessionCancelled(sessionId, invocationId, SessionRetrieveCancelledReason.Unknown);
+        HandleRetrieveSessionCancelled(sessionId, invocationId, SessionRetrieveCancelledReason.Unsupported);
     }
 
     public event NonceInformationRetrievedEventHandler NonceInformationRetrieved;
@@ -402,21 +386,23 @@ internal class SignerServiceProxy : WebServiceProxyBase, Client.Sdk.Core.Types.I
         {
             // The response body is searched as raw text, so these codes match anywhere in it, not
             // only in an error-code field. Any other failed status ends the transaction with
-            // reason Unknown. A successful status raises no event here.
+            // reason Error. A successful status raises no event here.
             if (responseContent.Contains("5039") || responseContent.Contains("5035"))  //wrong pin
             {
                  HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.WrongPin);
             }
             else
             {
-                HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Unknown);
+                HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Error);
             }
         }
     }
 
+    /// <summary>
+    /// Nothing to unregister over REST; Stop disconnects.
+    /// </summary>
     public void UnregisterConnection(Guid invocationId)
     {
-        throw new NotImplementedException();
     }
 
     public override void FetchDataEntries(Guid sessionId, Guid invocationId)
@@ -445,9 +431,14 @@ internal class SignerServiceProxy : WebServiceProxyBase, Client.Sdk.Core.Types.I
         throw new NotImplementedException();
     }
 
+    public override void SubmitSignedNonce(Guid sessionId, Guid invocationId, string signature, string nonce)
+    {
+        throw new NotImplementedException();
+    }
+
     /// <summary>
-    /// Reports the proxy as always executable and running in client mode.
+    /// Reports the proxy as always executable and running single-threaded.
     /// </summary>
     public override bool CanExecute => true;
-    public override Client.Sdk.Core.ExecutionMode ExecutionMode => Client.Sdk.Core.ExecutionMode.Client;
+    public override Client.Sdk.Core.ExecutionMode ExecutionMode => Client.Sdk.Core.ExecutionMode.SingleThreaded;
 }

@@ -9,7 +9,6 @@ using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
@@ -17,11 +16,11 @@ using Nl.Lanmero.Cid.Client.Sdk.Core.Provider;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
-using Nl.Lanmero.Cid.Client.Sdk.Utils;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Event;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Helper;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Sessions;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction;
+using CertificateWarning = Nl.Lanmero.Cid.Client.Sdk.CertificateWarning;
 
 namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 {
@@ -86,7 +85,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             // One handler carries the client certificate for both the event stream and the REST
             // calls, so both authenticate the same way.
             var handler = new HttpClientHandler();
-            handler.ClientCertificates.Add(_clientCertificate);
+            if (_clientCertificate != null)
+                handler.ClientCertificates.Add(_clientCertificate);
             _sseClient = new SSEClient(handler, $"{restUrl}/v1/events/connect", $"{restUrl}/v1/events/heartbeat", _clientId, _groupId, _logger);
             // Subscribe before Start so no event arriving right after connecting is missed.
             _sseClient.OnEventResponseReceived += HandleEventResponse;
@@ -214,29 +214,29 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             {
                 switch (result)
                 {
-                    case CertificateWarning.CertificateExpired:
+                    case CertificateWarning.AfterValidTimeSpan:
                         hasPassedAll = false;
                         break;
-                    case CertificateWarning.CertificateNotYetValid:
+                    case CertificateWarning.BeforeValidTimeSpan:
                         hasPassedAll = false;
                         break;
-                    case CertificateWarning.CertificateUsageInvalid:
+                    case CertificateWarning.Invalid:
                         hasPassedAll = false;
                         break;
-                    case CertificateWarning.Trusted:
+                    case CertificateWarning.Revoked:
                         hasPassedAll = false;
                         break;
-                    case CertificateWarning.UntrustedRoot:
-                        // An untrusted root fails unless revocation validation is Unchanged or the
-                        // host is the named acceptance host.
+                    case CertificateWarning.RevocationNotChecked:
+                        // An unchecked revocation fails unless revocation validation is Disabled or
+                        // the host is the named acceptance host.
                         if (_revocationValidationType !=
-                            RevocationValidationType.Unchanged && _restUrl.Host.ToLowerInvariant() != "acceptance.signing-host.example")
+                            RevocationValidationType.Disabled && _restUrl.Host.ToLowerInvariant() != "acceptance.signing-host.example")
                         {
                             hasPassedAll = false;
                         }
 
                         break;
-                    case CertificateWarning.CertificateUntrusted:
+                    case CertificateWarning.NotTrusted:
                         hasPassedAll = false;
                         break;
                 }
@@ -302,11 +302,6 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         #region Implementation of ServiceProxyBase
 
         /// <summary>
-        /// The transaction submitted event triggers when this client submitted a signing transaction.
-        /// </summary>
-        public event TransactionSubmittedEventHandler TransactionSubmitted;
-
-        /// <summary>
         /// Starts this proxy.
         /// </summary>
         /// <param name="invocationId">Every invokation must have a unique id.</param>
@@ -365,8 +360,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         public override void ProvideDiagnose(Dictionary<string, object> dictionary)
         {
             var serverLevel = new Dictionary<string, object>();
-            // Throws if the caller's dictionary already has a "Server" entry.
-            dictionary.Add("Server", serverLevel);
+            // Keyed by client id, so several proxies can report into one dictionary.
+            dictionary.Add($"Server {_clientId}", serverLevel);
 
             serverLevel.Add("InstanceId", _instanceId.ToString());
             serverLevel.Add("ClientId", _clientId.ToString());

@@ -1,3 +1,5 @@
+using CertificateKeyUsage = Nl.Lanmero.Cid.Client.Sdk.Options.CertificateKeyUsageFilter;
+
 namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction
 {
     /// <summary>

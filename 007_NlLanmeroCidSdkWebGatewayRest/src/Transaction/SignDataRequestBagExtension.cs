@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+using CertificateKeyUsage = Nl.Lanmero.Cid.Client.Sdk.Options.CertificateKeyUsageFilter;
 
 namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction
 {
