@@ -106,7 +106,7 @@ namespace Security.Stubs.Gateway
             return new
             {
                 TransactionId = t.Id,
-                SessionId = t.SessionId,
+                SessionId = t.SignerSessionId,
                 Content = b.Requests.Select(r => new { Key = r.Id, Value = new { r.Id, r.Data, r.ReferenceId } }).ToList(),
                 DelegateData = new object[0],
                 RequestOptions = new
@@ -136,7 +136,7 @@ namespace Security.Stubs.Gateway
             }
             return new
             {
-                SessionId = t.SessionId,
+                SessionId = t.SignerSessionId,
                 TransactionId = t.Id,
                 Content = b.Requests.ToDictionary(r => r.Id.ToString(), r => new { r.Id, r.Data, r.ReferenceId }),
                 RequestOptions = new

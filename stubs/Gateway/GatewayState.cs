@@ -174,11 +174,15 @@ namespace Security.Stubs.Gateway
                     if (s.Status != SessionStatus.Open) return (409, "session is not open");
                     t.Signer = s.Signer;
                     t.Certificates = s.SignerCertificates;
+                    t.SignerSessionId = sessionId;
                 }
                 else
                 {
+                    // A user's signer is reached through the latest session it holds open.
                     t.Signer = PickSigner();
                     t.Certificates = t.Signer?.Certificates ?? new List<Cert>();
+                    t.SignerSessionId = Sessions.Values.Where(s => s.Signer == t.Signer && s.Status == SessionStatus.Open)
+                        .OrderByDescending(s => s.Instant).Select(s => s.Id).FirstOrDefault();
                 }
                 Transactions[t.Id] = t;
                 if (t.Signer == null) t.Done = true;
@@ -186,7 +190,7 @@ namespace Security.Stubs.Gateway
             if (t.Signer == null)
                 PushRest("TransactionFailedResponse", FailedData(t, "UnknownSigner"), applicantGroup);
             else if (t.Signer.SignalR)
-                PushHub(t.Signer.ClientId, "TransactionSubmitted", sessionId, Guid.NewGuid(), t.Id, Bags.HubForm(t));
+                PushHub(t.Signer.ClientId, "TransactionSubmitted", t.SignerSessionId, Guid.NewGuid(), t.Id, Bags.HubForm(t));
             else
                 PushRest("TransactionSubmittedResponse", new { transactionId = t.Id, signDataRequestBag = Bags.RestForm(t) }, t.Signer.GroupId);
             return null;

@@ -53,6 +53,7 @@ namespace Security.Stubs.Gateway
     internal sealed class Transaction
     {
         public Guid Id, SessionId, ApplicantGroup; // SessionId is Guid.Empty when bound to a user name
+        public Guid SignerSessionId; // the session through which the signer is reached
         public string Username;
         public Signer Signer;
         public List<Cert> Certificates;

@@ -23,8 +23,11 @@ namespace Security.Tests.Web
         private readonly string _applicantName = "app-" + Guid.NewGuid();
         private readonly string _signerName = "signer-" + Guid.NewGuid();
 
+        private OcspResponder _ocspResponder;
+
         public GatewayServer Gateway { get; private set; }
-        public X509Certificate2 ApplicantCertificate { get; } = TestCertificates.SelfSigned("CN=Test Applicant");
+        public X509Certificate2 ApplicantAuthority { get; private set; }
+        public X509Certificate2 ApplicantCertificate { get; private set; }
         public TestCertificates.SignerSet SignerCertificates { get; } = new TestCertificates.SignerSet("CN=TEST UZI-register Zorgverlener CA");
         public IInstanceManager Applicant { get; private set; }
         public IClientInstanceManager Signer { get; private set; }
@@ -37,16 +40,24 @@ namespace Security.Tests.Web
             var harness = new WebHarness { Gateway = await GatewayServer.StartAsync() };
             var url = harness.Gateway.Address.ToString();
 
-            var configuration = new Configuration(url, harness.ApplicantCertificate, "TestApp", LogLevel.Verbose, LogTarget.Event, "");
+            // The applicant's certificate comes from a CA the signer trusts, with a loopback OCSP
+            // responder, so the signer can find the applicant's signed nonce trusted.
+            var authorityKey = RSA.Create(2048);
+            harness.ApplicantAuthority = TestCertificates.Authority("CN=Test Applicant CA", authorityKey);
+            harness._ocspResponder = new OcspResponder(harness.ApplicantAuthority, authorityKey);
+            harness.ApplicantCertificate = TestCertificates.Issue(harness.ApplicantAuthority, "CN=Test Applicant", X509KeyUsageFlags.DigitalSignature,
+                new X509AuthorityInformationAccessExtension(new[] { harness._ocspResponder.Url }, null));
+
+            var configuration = new Configuration(url, harness.ApplicantCertificate, "TestApp", LogLevel.Verbose, LogTarget.Event, "",
+                new X509Certificate2Collection(harness.SignerCertificates.Authority));
             configuration.SignatureValidationOptions.RevocationValidationType = RevocationValidationType.Disabled;
-            configuration.LogEventHandler = (s, e) => System.IO.File.AppendAllText("/tmp/weblog.txt", "A " + e.Message + "\n");
             configure?.Invoke(configuration);
             InstanceManager.Initialize(configuration, harness._applicantName);
             harness.Applicant = InstanceManager.Instance(harness._applicantName);
 
-            var signerConfiguration = new Configuration(url, harness.SignerCertificates.Authentication, "TestSigner", LogLevel.Verbose, LogTarget.Event, "");
-            signerConfiguration.SignatureValidationOptions.RevocationValidationType = RevocationValidationType.Disabled;
-            signerConfiguration.LogEventHandler = (s, e) => System.IO.File.AppendAllText("/tmp/weblog.txt", "S " + e.Message + "\n");
+            var signerConfiguration = new Configuration(url, harness.SignerCertificates.Authentication, "TestSigner", LogLevel.Verbose, LogTarget.Event, "",
+                new X509Certificate2Collection(harness.ApplicantAuthority));
+            signerConfiguration.SignatureValidationOptions.RevocationValidationType = RevocationValidationType.Online;
             var environments = new Dictionary<string, Environment> { { "T", new Environment { Code = "T", Protocol = signerProtocol, Url = url } } };
             InstanceManager.InitializeClient(signerConfiguration, environments, harness._signerName);
             harness.Signer = (IClientInstanceManager)InstanceManager.Instance(harness._signerName);
@@ -91,13 +102,13 @@ namespace Security.Tests.Web
         /// Opens a detached session: the applicant initializes, the signer fetches the nonce
         /// information and accepts (or rejects). Returns the applicant's session id.
         /// </summary>
-        public async Task<(Guid SessionId, SessionOpenedEventArgs Opened, NonceInformation NonceInformation)> OpenDetachedAsync(bool accept = true)
+        public async Task<(Guid SessionId, SessionOpenedEventArgs Opened, NonceInformation NonceInformation)> OpenDetachedAsync(bool accept = true, System.Collections.Specialized.StringDictionary parameters = null)
         {
             var opened = Events.Next<SessionOpenedEventArgs>(h => Applicant.SessionManager.SessionOpened += (s, e) => h(e));
             var initialized = Events.Next<SessionInitializedEventArgs>(h => Applicant.SessionManager.SessionInitialized += (s, e) => h(e));
             var nonceInformation = Events.Next<NonceInformationRetrievedEventArgs>(h => Signer.SessionClient.NonceInformationRetrieved += (s, e) => h(e));
 
-            var sessionId = Applicant.SessionManager.OpenDetached();
+            var sessionId = parameters == null ? Applicant.SessionManager.OpenDetached() : Applicant.SessionManager.OpenDetached(parameters);
             var nonce = (await initialized.WaitAsync(Timeout)).Nonce;
             Signer.SessionClient.RetrieveNonceInformation(nonce.Value, "T", SignerElement());
             var information = await nonceInformation.WaitAsync(Timeout);
@@ -116,6 +127,7 @@ namespace Security.Tests.Web
             Applicant?.Dispose();
             ((IDisposable)Signer)?.Dispose();
             await Gateway.DisposeAsync();
+            _ocspResponder.Dispose();
         }
     }
 
@@ -132,11 +144,21 @@ namespace Security.Tests.Web
 
     internal static class TestCertificates
     {
-        public static X509Certificate2 SelfSigned(string subject)
+        public static X509Certificate2 Authority(string subject, RSA key)
         {
-            using var key = RSA.Create(2048);
             var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
+        }
+
+        public static X509Certificate2 Issue(X509Certificate2 authority, string subject, X509KeyUsageFlags usage, X509Extension extension = null)
+        {
+            var key = RSA.Create(2048);
+            var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(usage, true));
+            if (extension != null) request.CertificateExtensions.Add(extension);
+            using var certificate = request.Create(authority, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddYears(1), Guid.NewGuid().ToByteArray());
+            return certificate.CopyWithPrivateKey(key);
         }
 
         /// <summary>A CA with an authentication and a non-repudiation certificate under it.</summary>
@@ -144,26 +166,14 @@ namespace Security.Tests.Web
         {
             public SignerSet(string caName)
             {
-                using var caKey = RSA.Create(2048);
-                var caRequest = new CertificateRequest(caName, caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-                Authority = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
-                Authentication = Issue("CN=Test Signer auth", X509KeyUsageFlags.DigitalSignature);
-                Signing = Issue("CN=Test Signer sign", X509KeyUsageFlags.NonRepudiation);
+                Authority = TestCertificates.Authority(caName, RSA.Create(2048));
+                Authentication = Issue(Authority, "CN=Test Signer auth", X509KeyUsageFlags.DigitalSignature);
+                Signing = Issue(Authority, "CN=Test Signer sign", X509KeyUsageFlags.NonRepudiation);
             }
 
             public X509Certificate2 Authority { get; }
             public X509Certificate2 Authentication { get; }
             public X509Certificate2 Signing { get; }
-
-            private X509Certificate2 Issue(string subject, X509KeyUsageFlags usage)
-            {
-                var key = RSA.Create(2048);
-                var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                request.CertificateExtensions.Add(new X509KeyUsageExtension(usage, true));
-                using var certificate = request.Create(Authority, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddYears(1), Guid.NewGuid().ToByteArray());
-                return certificate.CopyWithPrivateKey(key);
-            }
         }
     }
 }
