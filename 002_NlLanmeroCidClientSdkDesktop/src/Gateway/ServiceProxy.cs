@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Algorithms;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Conversion;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Parsers;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Provider;
@@ -24,15 +25,6 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
     /// </summary>
     internal sealed class ServiceProxy : ServiceProxyBase
     {
-        /// <summary>
-        /// The CA names the public SecureElement counts as UZI; an element whose authentication
-        /// certificate is issued by none of them is mobile.
-        /// </summary>
-        private static readonly string[] UziCaNames =
-        {
-            "ZORG-ID Token CA", "ZORG-ID Person CA", "UZI-register Zorgverlener CA", "UZI-register Medewerker op naam CA", "UZI-register Medewerker niet op naam CA"
-        };
-
         private readonly ILogger _logger;
         private readonly bool _enableCsp;
         private readonly IEnabler _enabler;
@@ -470,9 +462,8 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
                         return null;
                     }
 
-                    var key = signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.NonRepudiation || IsMobile(_secureElement)
-                        ? Client.Sdk.KeyUsage.NonRepudiation
-                        : Client.Sdk.KeyUsage.ClientAuthentication;
+                    var key = OutputConverter.ToExternalSecureElement(_secureElement)
+                        .SelectCertificate(signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter).KeyUsage;
                     var size = algorithm.Hash(Array.Empty<byte>()).Length;
                     var signedDataBag = new SignedDataBag(transactionId);
 
@@ -503,19 +494,6 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
                     return null;
                 }
             }
-        }
-
-        /// <summary>
-        /// The rule of the public SecureElement.IsMobile: not issued by a UZI CA, and holding a
-        /// non-repudiation certificate.
-        /// </summary>
-        private static bool IsMobile(SecureElement secureElement)
-        {
-            var authenticationCertificate = secureElement.AuthenticationCertificate;
-            var issuer = authenticationCertificate == null ? string.Empty
-                : new X509Certificate2(Convert.FromBase64String(authenticationCertificate.RawValue)).GetNameInfo(X509NameType.SimpleName, true);
-
-            return !UziCaNames.Any(issuer.Contains) && secureElement.Certificates.Any(p => p.KeyUsage == KeyUsage.NonRepudiation);
         }
 
         /// <summary>
