@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
@@ -77,18 +78,19 @@ namespace Security.Tests.Web
             var levels = new System.Collections.Concurrent.ConcurrentBag<LogLevel>();
             await using (var harness = await WebHarness.StartAsync(configure: c => { c.LogLevel = LogLevel.Error; c.LogEventHandler = (s, e) => levels.Add(e.LogLevel); }))
             {
-                harness.Applicant.SessionManager.Close(Guid.NewGuid());
-                await Task.Delay(500);
+                // A signature that does not verify is logged as an error.
+                var certificate = Convert.ToBase64String(harness.ApplicantCertificate.RawData);
+                harness.Applicant.ValidationManager.Validate(new ValidationRequest("hash-1", "sha-256", "AAAA", certificate, Convert.ToBase64String(new byte[32])));
+                Assert.True(SpinWait.SpinUntil(() => levels.Contains(LogLevel.Error), WebHarness.Timeout));
             }
 
             Assert.DoesNotContain(LogLevel.Verbose, levels);
 
-            await using (var harness = await WebHarness.StartAsync(configure: c => { c.LogTarget = LogTarget.File; c.LogPath = folder; c.LogFilePrefix = "web-"; }))
+            var file = Path.Combine(folder, "web-Nl.Lanmero.Cid.Client.Sdk.log");
+            await using (await WebHarness.StartAsync(configure: c => { c.LogTarget = LogTarget.File; c.LogPath = folder; c.LogFilePrefix = "web-"; }))
             {
-                await Task.Delay(500);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(file) && File.ReadAllText(file).Contains("Application name: TestApp"), WebHarness.Timeout));
             }
-
-            Assert.Contains("Application name: TestApp", File.ReadAllText(Path.Combine(folder, "web-Nl.Lanmero.Cid.Client.Sdk.log")));
         }
 
         [Fact]
