@@ -132,15 +132,11 @@ namespace Security.Stubs.Gateway
         /// <summary>Closes the session (reason: 2 SignerRequested, 3 ApplicationRequested) and tells both sides.</summary>
         public bool Close(Session s, int reason, Guid invocationId)
         {
-            List<Transaction> pending;
             lock (Sync)
             {
                 if (s.Status == SessionStatus.Closed || s.Status == SessionStatus.Cancelled) return false;
                 s.Status = SessionStatus.Closed;
-                pending = Transactions.Values.Where(t => t.SessionId == s.Id && !t.Done).ToList();
-                pending.ForEach(t => t.Done = true);
             }
-            foreach (var t in pending) PushRest("TransactionFailedResponse", FailedData(t, "SessionClosed"), t.ApplicantGroup);
             var hubSigner = s.Signer != null && s.Signer.SignalR;
             PushRest("SessionClosedResponse", new { sessionId = s.Id, reason }, s.ApplicantGroup, hubSigner ? Guid.Empty : s.Signer?.GroupId ?? Guid.Empty);
             if (hubSigner) PushHub(s.Signer.ClientId, "SessionClosed", s.Id, invocationId, reason);
@@ -214,8 +210,7 @@ namespace Security.Stubs.Gateway
                 PushRest("TransactionFinishedResponse", new { transactionId = t.Id, sessionId = t.SessionId, username = t.Username, signedDataBag }, t.ApplicantGroup);
                 return true;
             }
-            PushRest("TransactionFailedResponse", FailedData(t, "InvalidSignature"), t.ApplicantGroup, t.Signer.SignalR ? Guid.Empty : t.Signer.GroupId);
-            if (t.Signer.SignalR) PushHub(t.Signer.ClientId, "TransactionCancelled", t.SessionId, t.Id, 7); // core IncorrectSignature
+            PushRest("TransactionFailedResponse", FailedData(t, "InvalidSignature"), t.ApplicantGroup);
             return true;
         }
 

@@ -28,7 +28,6 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Helper
         private readonly string _heartbeatUrl;
         private readonly ILogger _logger;
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
-        private bool _started;
 
         public SSEClient(HttpClientHandler handler, string connectUrl, string heartbeatUrl, Guid clientId, Guid groupId, ILogger logger)
         {
@@ -44,14 +43,10 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Helper
         public event Action<EventResponse> OnEventResponseReceived;
 
         /// <summary>
-        /// Starts the stream and heartbeat loops; a second call does nothing.
+        /// Starts the stream and heartbeat loops.
         /// </summary>
         public void Start()
         {
-            if (_started)
-                return;
-            _started = true;
-
             var token = _cancellation.Token;
             Task.Run(() => ReadEventsAsync(token));
             Task.Run(() => SendHeartbeatsAsync(token));
