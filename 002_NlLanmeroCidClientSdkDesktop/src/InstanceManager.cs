@@ -197,7 +197,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                         var certificateParser = new DefaultCertificateParser();
 
                         //Enabler
-                        _enabler = enabler as IEnabler ?? new EnablerWrapper(false);
+                        if (enabler == null)
+                            _enabler = new EnablerWrapper(false);
+                        else
+                            _enabler = enabler as IEnabler;
                         //Servicelayery
 
                         ITokenHashAlgorithm token1AlgorithmSha1 = new Token1Sha1HashAlgorithm();

@@ -312,7 +312,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             // This writes into the PropertyBag created with the request options; it must exist by
             // this point or this line throws.
             bag.RequestOptions.SignatureOptions.PropertyBag["qualified"] = "true";
-            bag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter = CertificateKeyUsageFilter.NonRepudiation;
 
             try
             {

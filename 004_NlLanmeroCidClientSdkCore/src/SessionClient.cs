@@ -124,8 +124,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             proxy.SessionClosed += ServiceProxySessionClosed;
             proxy.NonceInformationRetrieved += ServiceProxyNonceInformationRetrieved;
 
-            // TransactionClient must be assigned before the first new environment reaches this
-            // point; otherwise these subscriptions throw.
             proxy.TransactionSubmitted += TransactionClient._serviceProxy_TransactionSubmitted;
             proxy.TransactionCancelled += TransactionClient._serviceProxy_TransactionCancelled;
 

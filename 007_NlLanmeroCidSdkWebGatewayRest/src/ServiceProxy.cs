@@ -278,12 +278,12 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     public override bool IsSecureElementInserted
     {
-        get { return false; }
+        get { throw new NotImplementedException(); }
     }
 
     public override bool IsSecureElementReady
     {
-        get { return false; }
+        get { throw new NotImplementedException(); }
     }
 
     /// <summary>

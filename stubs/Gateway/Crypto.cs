@@ -62,6 +62,13 @@ namespace Security.Stubs.Gateway
             return c != null;
         }
 
+        /// <summary>The subject common name of the certificate, or null.</summary>
+        public static string CommonName(string base64)
+        {
+            using var c = Load(base64);
+            return c?.GetNameInfo(X509NameType.SimpleName, false);
+        }
+
         private static X509Certificate2 Load(string base64)
         {
             try { return X509CertificateLoader.LoadCertificate(Convert.FromBase64String(base64 ?? "")); }

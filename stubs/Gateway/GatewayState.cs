@@ -59,12 +59,14 @@ namespace Security.Stubs.Gateway
         public bool HubAlive(Guid clientId) => Hubs.Values.Any(h => h.ClientId == clientId && h.Started && !h.Aborted && !h.Unregistered);
 
         /// <summary>
-        /// The signer for a user-name transaction: the most recently registered signer client that is
-        /// still connected (REST: registered or attached and not disconnected; SignalR: a started,
-        /// not unregistered connection). The user name itself is not matched.
+        /// The signer for a user-name transaction: a still connected signer client (REST: registered
+        /// or attached and not disconnected; SignalR: a started, not unregistered connection) whose
+        /// certificates, those of a session it holds open, have a subject common name equal to the
+        /// user name, ignoring case; the most recently registered one if there are several.
         /// </summary>
-        public Signer PickSigner() => Signers.Values
-            .Where(s => !s.Gone && (!s.SignalR || HubAlive(s.ClientId)))
+        public Signer PickSigner(string username) => Signers.Values
+            .Where(s => !s.Gone && (!s.SignalR || HubAlive(s.ClientId)) && Sessions.Values.Any(x => x.Signer == s && x.Status == SessionStatus.Open
+                && x.SignerCertificates.Any(c => string.Equals(Crypto.CommonName(c.RawValue), username, StringComparison.OrdinalIgnoreCase))))
             .OrderByDescending(s => s.Since).FirstOrDefault();
 
         // ---------- pushing ----------
@@ -116,7 +118,10 @@ namespace Security.Stubs.Gateway
             }
         }
 
-        /// <summary>The signer accepts (applicant: SessionOpenedResponse) or rejects (SessionOpenFailedResponse Cancelled) its attached session.</summary>
+        /// <summary>
+        /// The signer accepts (applicant: SessionOpenedResponse; a SignalR signer: SessionOpened) or
+        /// rejects (SessionOpenFailedResponse Cancelled) its attached session.
+        /// </summary>
         public bool Answer(Session s, Signer by, bool accept)
         {
             lock (Sync)
@@ -126,6 +131,7 @@ namespace Security.Stubs.Gateway
             }
             if (accept) PushRest("SessionOpenedResponse", OpenedData(s), s.ApplicantGroup);
             else PushRest("SessionOpenFailedResponse", new { sessionId = s.Id, status = "Cancelled" }, s.ApplicantGroup);
+            if (accept && by.SignalR) PushHub(by.ClientId, "SessionOpened", s.Id, Guid.NewGuid(), s.SignerElement, new string[0]);
             return true;
         }
 
@@ -175,7 +181,7 @@ namespace Security.Stubs.Gateway
                 else
                 {
                     // A user's signer is reached through the latest session it holds open.
-                    t.Signer = PickSigner();
+                    t.Signer = PickSigner(username);
                     t.Certificates = t.Signer?.Certificates ?? new List<Cert>();
                     t.SignerSessionId = Sessions.Values.Where(s => s.Signer == t.Signer && s.Status == SessionStatus.Open)
                         .OrderByDescending(s => s.Instant).Select(s => s.Id).FirstOrDefault();

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 
 namespace Security.Stubs.Gateway
@@ -31,6 +32,7 @@ namespace Security.Stubs.Gateway
         public List<Cert> SignerCertificates = new List<Cert>();
         public Dictionary<string, string> SignerMetaData = new Dictionary<string, string>();
         public List<object> SignerAttributes = new List<object>();
+        public JsonNode SignerElement; // the secure element a SignalR signer presented
         public SessionStatus Status;
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the signing gateway server, used by the tests and the example.
-// The REST side (contract: gateways.md §6.1): applicant calls, signer calls, the event stream and data entries.
+// The REST side: applicant calls, signer calls, the event stream and data entries.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for the signing gateway server, used by the tests and the example.
-// The SignalR 2 subset (contract: gateways.md §6.2): serverSentEvents transport only, hub
+// The SignalR 2 subset: serverSentEvents transport only, hub
 // "ApplicationHub", signer-role methods. JSON keys are exact-case (PascalCase).
 using System;
 using System.Linq;
@@ -117,6 +117,7 @@ namespace Security.Stubs.Gateway
                     var s = st.Attach(nonce, signer, Bags.Certificates(element?["Certificates"], "RawValue"),
                         Bags.Properties(element?["MetaData"]), attributes);
                     if (s == null) return false;
+                    s.SignerElement = element?.DeepClone();
                     var information = new
                     {
                         SessionId = s.Id, Nonce = nonce, ApplicantCertificate = s.ApplicantCertificate,

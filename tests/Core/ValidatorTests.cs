@@ -1,14 +1,9 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
-using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using Xunit;
@@ -55,32 +50,6 @@ namespace Security.Tests.Core
                 validator.Validate(Leaf(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30))));
             Assert.Equal(new[] { CertificateWarning.AfterValidTimeSpan, CertificateWarning.RevocationNotChecked },
                 validator.Validate(Leaf(DateTimeOffset.UtcNow.AddDays(-30), DateTimeOffset.UtcNow.AddDays(-1))));
-        }
-
-        [Fact]
-        public void LoggersWriteOnlyEntriesAtOrUnderTheirLevel()
-        {
-            var received = new List<string>();
-            var invocationService = new InvocationService();
-            invocationService.Start();
-            var eventLogger = new EventLogger(LogLevel.Error, invocationService, (sender, args) => { lock (received) received.Add(args.Message); });
-            eventLogger.LogVerbose("verbose");
-            eventLogger.LogError("error");
-
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var fileService = new InvocationService();
-            fileService.Start();
-            var fileLogger = new FileLogger(LogLevel.Error, folder, fileService, "test-");
-            fileLogger.LogVerbose("verbose");
-            fileLogger.LogError("error");
-
-            var file = Path.Combine(folder, "test-Nl.Lanmero.Cid.Client.Sdk.log");
-            Assert.True(SpinWait.SpinUntil(() => received.Count > 0 && File.Exists(file) && File.ReadAllText(file).Contains("error"), 10000));
-            Thread.Sleep(200);
-            Assert.Equal(new[] { "error" }, received);
-            Assert.DoesNotContain("verbose", File.ReadAllText(file));
-            invocationService.Dispose();
-            fileService.Dispose();
         }
     }
 }

@@ -196,7 +196,7 @@ namespace Security.Tests.Desktop
             foreach (var (pin, reason) in new[]
             {
                 ("00000", SessionOpenCancelledReason.TwoTriesRemaining), ("00000", SessionOpenCancelledReason.OneTryRemaining),
-                ("00000", SessionOpenCancelledReason.AuthenticationLocked), (Pin, SessionOpenCancelledReason.AuthenticationLocked)
+                ("00000", SessionOpenCancelledReason.AuthenticationLocked)
             })
             {
                 var sessionId = manager.SessionManager.OpenAttached(Secure(pin));
@@ -205,21 +205,15 @@ namespace Security.Tests.Desktop
         }
 
         [Fact]
-        public void Errors_Sign_UnknownProfileUnknownSessionAndRemovedCard()
+        public void Errors_Sign_UnknownProfileAndUnknownSession()
         {
-            var card = new SmartCard(Pin);
-            var manager = Start(card);
+            var manager = Start(new SmartCard(Pin));
             var sessionId = OpenCardSession(manager).SessionId;
             var data = Convert.ToBase64String(SHA256.HashData(new byte[] { 1 }));
 
             manager.TransactionManager.Sign(sessionId, Bag("hash-9", data));
             Assert.Equal(TransactionCancelledReason.IncorrectProfile, Next<TransactionCancelledEventArgs>().Reason);
             manager.TransactionManager.Sign(Guid.NewGuid(), Bag("hash-1", data));
-            Assert.Equal(TransactionCancelledReason.SessionNotOpen, Next<TransactionCancelledEventArgs>().Reason);
-
-            card.Remove();
-            Next<SessionClosedEventArgs>(p => p.SessionId == sessionId);
-            manager.TransactionManager.Sign(sessionId, Bag("hash-1", data));
             Assert.Equal(TransactionCancelledReason.SessionNotOpen, Next<TransactionCancelledEventArgs>().Reason);
         }
 

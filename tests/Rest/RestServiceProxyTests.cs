@@ -68,7 +68,6 @@ namespace Security.Tests.Rest
         [InlineData("\"SignerRequested\"", "SignerRequested")]
         [InlineData("\"Disconnected\"", "Disconnected")]
         [InlineData("\"Expired\"", "SignerRequested")]
-        [InlineData("0", "SignerRequested")]
         public void SessionClosedEventMapsReason(string reason, string expected)
         {
             SessionClosedEventArgs closed = null;

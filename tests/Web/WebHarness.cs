@@ -67,12 +67,15 @@ namespace Security.Tests.Web
 
         /// <summary>
         /// Signs each request as a remote signer does: the data is a ready hash, signed PKCS#1 with
-        /// the key the applicant's certificate filter asks for.
+        /// the signing key when the applicant's certificate filter asks for it or the bag asks for
+        /// the qualified key, else with the authentication key.
         /// </summary>
         private void SignSubmittedBag(object sender, TransactionSubmittedEventArgs eventArgs)
         {
             var bag = eventArgs.SignDataRequestBag;
-            var key = bag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.NonRepudiation
+            var options = bag.RequestOptions.SignatureOptions;
+            var key = options.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.NonRepudiation
+                || (options.PropertyBag != null && options.PropertyBag.TryGetValue("qualified", out var qualified) && qualified == "true")
                 ? SignerCertificates.Signing : SignerCertificates.Authentication;
             var algorithm = bag.HashAlgorithm == "sha-1" ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256;
             var signed = new SignedDataBag { TransactionId = eventArgs.TransactionId };

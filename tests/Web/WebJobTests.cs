@@ -154,10 +154,11 @@ namespace Security.Tests.Web
             await using var harness = await WebHarness.StartAsync();
             await harness.OpenDetachedAsync();
 
-            var result = await SignAsync(harness.Applicant, t => t.Sign("signer", Bag()));
+            var result = await SignAsync(harness.Applicant, t => t.Sign("test signer sign", Bag()));
             Assert.Equal(Guid.Empty, result.SessionId);
             Assert.Single(result.SignedDataBag);
             Assert.Equal(TransactionCancelledReason.UnknownSigner, await SignCancelledAsync(harness.Applicant, t => t.Sign("", Bag())));
+            Assert.Equal(TransactionCancelledReason.UnknownSigner, await SignCancelledAsync(harness.Applicant, t => t.Sign("someone else", Bag())));
         }
 
         [Fact]
@@ -264,9 +265,11 @@ namespace Security.Tests.Web
         public async Task SignAsTheSignerOverSignalR()
         {
             await using var harness = await WebHarness.StartAsync(Protocol.SIGNAL);
+            var signerOpened = Events.Next<SessionOpenedEventArgs>(h => harness.Signer.SessionClient.SessionOpened += (s, e) => h(e));
             var (sessionId, opened, information) = await harness.OpenDetachedAsync();
             Assert.True(information.Trusted);
             Assert.Equal(2, opened.SecureElement.Certificates.Count);
+            Assert.Equal(information.SessionId, (await signerOpened.WaitAsync(WebHarness.Timeout)).SessionId);
 
             await SignAsync(harness.Applicant, t => t.Sign(sessionId, Bag()));
 

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
-    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+  using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
   /// <summary>
   /// Delivers nonce information retrieved for a session.

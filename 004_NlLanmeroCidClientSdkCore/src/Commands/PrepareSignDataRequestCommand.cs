@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 
 namespace Nl.Lanmero.Cid.Client.Sdk.Core.Commands
 {
-    using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+  using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 
   /// <summary>
   /// Prepares a sign-data request, addressed either by session or by user name.
