@@ -75,7 +75,7 @@ namespace Security.Tests.Web
             var bag = eventArgs.SignDataRequestBag;
             var options = bag.RequestOptions.SignatureOptions;
             var key = options.CertificateFilter.CertificateKeyUsageFilter == CertificateKeyUsageFilter.NonRepudiation
-                || (options.PropertyBag != null && options.PropertyBag.TryGetValue("qualified", out var qualified) && qualified == "true")
+                || (options.PropertyBag.TryGetValue("qualified", out var qualified) && qualified == "true")
                 ? SignerCertificates.Signing : SignerCertificates.Authentication;
             var algorithm = bag.HashAlgorithm == "sha-1" ? HashAlgorithmName.SHA1 : HashAlgorithmName.SHA256;
             var signed = new SignedDataBag { TransactionId = eventArgs.TransactionId };
