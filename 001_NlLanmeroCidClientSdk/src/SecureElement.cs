@@ -66,7 +66,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk
                 return false;
             }
 
-            var x509Certificate = new X509Certificate2(System.Convert.FromBase64String(authenticationCertificate.RawValue));
+            using var x509Certificate = new X509Certificate2(System.Convert.FromBase64String(authenticationCertificate.RawValue));
             if (x509Certificate == null)
             {
                 return false;

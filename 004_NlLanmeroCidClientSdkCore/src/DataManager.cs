@@ -210,7 +210,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
         private void PrepareScanTokenRelatedRetrievedDataEntryCommandHandler(DataEntryFetchedCommand command)
         {
-            var payload = DecryptPayload(command.Entry.Payload);
+            // A payload that cannot be decrypted or has no attributes is incorrect data.
+            string payload;
+            Dictionary<string, string> attributes = null;
+            try
+            {
+                payload = DecryptPayload(command.Entry.Payload);
+                if (!string.IsNullOrEmpty(payload))
+                    attributes = GetAttributes(payload);
+            }
+            catch (Exception)
+            {
+                payload = null;
+            }
             if (string.IsNullOrEmpty(payload))
             {
                 var cancelCommand = new DataEntryRetrieveCancelledCommand(command.SessionId, command.Entry.Id,
@@ -220,11 +232,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             }
 
             var dataEntryId = Guid.NewGuid();
-            var attributes = GetAttributes(payload);
             // The decrypted attributes are stored under dataEntryId before any later step can
-            // cancel, and are read back in the finish handler once the card signature arrives; on
-            // the cancel paths below the entry stays in the store until a transaction-cancel
-            // removes it.
+            // cancel, and are read back in the finish handler once the card signature arrives; the
+            // cancel paths below remove the entry again, since no transaction will.
             _dataEntryStore.Store(dataEntryId, new DataEntryStoreEntry(command.Entry, attributes));
 
             var token = GetToken(payload);
@@ -232,6 +242,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 var cancelCommand = new DataEntryRetrieveCancelledCommand(command.SessionId, command.Entry.Id,
                     DataEntryRetrieveCancelledReason.IncorrectData, DataEntryRetrieveCancelledCommandHandler);
+                _dataEntryStore.Remove(dataEntryId);
                 _invocationService.Execute(cancelCommand, this);
                 return;
             }
@@ -250,6 +261,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 var cancelCommand = new DataEntryRetrieveCancelledCommand(command.SessionId, command.Entry.Id,
                     DataEntryRetrieveCancelledReason.SessionNotOpen, DataEntryRetrieveCancelledCommandHandler);
+                _dataEntryStore.Remove(dataEntryId);
                 _invocationService.Execute(cancelCommand, this);
                 return;
             }
@@ -261,6 +273,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 var cancelCommand = new DataEntryRetrieveCancelledCommand(command.SessionId, command.Entry.Id,
                     DataEntryRetrieveCancelledReason.IncorrectProfile, DataEntryRetrieveCancelledCommandHandler);
+                _dataEntryStore.Remove(dataEntryId);
                 _invocationService.Execute(cancelCommand, this);
                 _logger.LogError("DataManger.DataEntryRetrievedCommandHandler token-3 assembler Not Found");
 
@@ -275,6 +288,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 var cancelCommand = new DataEntryRetrieveCancelledCommand(command.SessionId, command.Entry.Id,
                     DataEntryRetrieveCancelledReason.Error, DataEntryRetrieveCancelledCommandHandler);
+                _dataEntryStore.Remove(dataEntryId);
                 _invocationService.Execute(cancelCommand, this);
                 _logger.LogError($"Unexpected exception while assembling, command {command.InvocationId} | {e}");
                 return;
@@ -292,6 +306,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
             {
                 var cancelCommand = new DataEntryRetrieveCancelledCommand(command.SessionId, command.Entry.Id,
                     DataEntryRetrieveCancelledReason.Error, DataEntryRetrieveCancelledCommandHandler);
+                _dataEntryStore.Remove(dataEntryId);
                 _invocationService.Execute(cancelCommand, this);
                 _logger.LogError($"Unexpected exception while creating scan token, command: {command.InvocationId} | {e}");
                 return;
@@ -342,9 +357,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         private string DecryptPayload(string encryptedPayload)
         {
             // The payload is Base64 of UTF-8 text holding three "::"-separated parts in the order
-            // data, wrapped AES key, IV; fewer than three parts throws IndexOutOfRangeException
-            // rather than returning empty, so callers only see the empty-string cancel path when
-            // decryption itself yields nothing.
+            // data, wrapped AES key, IV; fewer than three parts throws IndexOutOfRangeException,
+            // which the caller takes as incorrect data, as it does an empty result.
             var tempPayload = Encoding.UTF8.GetString(Convert.FromBase64String(encryptedPayload))
                 .Split(new string[]
                 {
@@ -381,7 +395,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
         private Dictionary<string, string> GetAttributes(string payload)
         {
-            var document = JsonDocument.Parse(payload);
+            using var document = JsonDocument.Parse(payload);
             var element = document.RootElement;
             var element2 = element.GetProperty("attributes");
             return JsonSerializer.Deserialize<Dictionary<string, string>>(element2);
@@ -389,10 +403,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
         private string GetToken(string payload)
         {
-            var document = JsonDocument.Parse(payload);
+            using var document = JsonDocument.Parse(payload);
             var element = document.RootElement;
-            var element2 = element.GetProperty("token");
-            return element2.GetString();
+            return element.TryGetProperty("token", out var element2) ? element2.GetString() : null;
         }
 
         private Types.SignDataRequestBag CreateSignDataRequestBag(string data, string referenceId, string profile,

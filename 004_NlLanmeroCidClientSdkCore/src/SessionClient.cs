@@ -152,14 +152,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         }
 
         /// <summary>
-        /// Unregisters each proxy once per session it serves, so a proxy shared by several sessions
-        /// is unregistered several times. Closing does not set the disposed flag.
+        /// Unregisters each proxy once, whether it serves sessions or not. Closing does not set the
+        /// disposed flag.
         /// </summary>
         public void Close()
         {
             if (_disposed) return;
 
-            foreach (var proxy in _serviceProxiesBySession.Values)
+            foreach (var proxy in _serviceProxiesByEnvironmentCode.Values)
             {
                 //First unregister from connections to stop the service
                 proxy.UnregisterConnection(Guid.NewGuid());

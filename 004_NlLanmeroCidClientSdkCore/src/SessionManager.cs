@@ -522,11 +522,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 			if (_disposed) return;
 			try
 			{
-				// The server's nonce is signed and sent back under a fresh invocation id. If this
-				// fails, the session is closed and the host gets SessionOpenCancelled before the
-				// exception is rethrown.
+				// The server's nonce is signed and sent back under a fresh invocation id, through
+				// the proxy stored for the session. If this fails, the session is closed and the
+				// host gets SessionOpenCancelled before the exception is rethrown.
 				var signedNonce = SignNonce(command.Nonce, command.ServerDateTime);
-				_serviceProxy.SubmitSignedNonce(command.SessionId, Guid.NewGuid(), signedNonce, command.Nonce);
+				(_sessionStore.Fetch(command.SessionId)?.ServiceProxy ?? _serviceProxy).SubmitSignedNonce(command.SessionId, Guid.NewGuid(), signedNonce, command.Nonce);
 			}
 			catch (Exception ex)
 			{

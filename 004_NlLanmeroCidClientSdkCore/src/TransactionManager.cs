@@ -538,7 +538,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 			// Every request parked for this session is cancelled, and each one is removed from the
 			// store before its event is raised.
-			foreach (var signRequestStoreEntry in _signRequestBagStore.Items.Where(p => p.SessionId == eventArgs.SessionId))
+			foreach (var signRequestStoreEntry in _signRequestBagStore.Items.Where(p => p.SessionId == eventArgs.SessionId && p.Status == SignRequestBagStoreEntryStatus.WaitingForSession))
 			{
 				if (_disposed)
 				{
@@ -568,7 +568,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
 			// All requests that were waiting for this session are resumed together once it
 			// arrives.
-			foreach (var signRequestStoreEntry in _signRequestBagStore.Items.Where(p => p.SessionId == eventArgs.SessionId))
+			foreach (var signRequestStoreEntry in _signRequestBagStore.Items.Where(p => p.SessionId == eventArgs.SessionId && p.Status == SignRequestBagStoreEntryStatus.WaitingForSession))
 			{
 				if (_disposed)
 				{

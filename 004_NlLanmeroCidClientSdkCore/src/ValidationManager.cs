@@ -118,7 +118,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 return;
             }
 
-            if (!signatureValidator.IsValid(recalculatedHashDecoded, Convert.FromBase64String(command.ValidationRequest.Certificate), signatureDecoded))
+            byte[] certificateDecoded = null;
+            try
+            {
+                certificateDecoded = Convert.FromBase64String(command.ValidationRequest.Certificate);
+            }
+            catch
+            {
+                _invocationService.Execute(new ValidationCancelledCommand(
+                    command.InvocationId, ValidationCancelledReason.InvalidCertificate,
+                    ValidationCancelledCommandHandler), this);
+
+                return;
+            }
+
+            if (!signatureValidator.IsValid(recalculatedHashDecoded, certificateDecoded, signatureDecoded))
             {
                 _logger.LogError($"Could not validate signature. command: {command.GetType().Name} | {command.ToJson()}");
                 _invocationService.Execute(new ValidationCancelledCommand(

@@ -196,6 +196,7 @@ namespace Security.Tests.Web
                 (new ValidationRequest("hash-1", "sha-256", signed.Data, certificate, Bag("hash-1", Convert.ToBase64String(new byte[32])).Content.Values.Single().Data), ValidationCancelledReason.IncorrectSignature),
                 (new ValidationRequest("token-9", "sha-256", signed.Data, certificate, ""), ValidationCancelledReason.IncorrectProfile),
                 (new ValidationRequest("hash-1", "md5", signed.Data, certificate, ""), ValidationCancelledReason.IncorrectAlgorithm),
+                (new ValidationRequest("hash-1", "sha-256", signed.Data, "not base64!", bag.Content.Values.Single().Data), ValidationCancelledReason.InvalidCertificate),
             })
             {
                 var cancelled = Events.Next<ValidationCancelledEventArgs>(h => validation.ValidationActionCancelled += (s, e) => h(e));

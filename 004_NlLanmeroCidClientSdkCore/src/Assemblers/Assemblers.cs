@@ -330,7 +330,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
             // would otherwise be dropped as unused.
             Transform transform = new XmlDsigExcC14NTransform(
                         false, inclusiveNamespacePrefix)
-                    { Algorithm = "SignedXml.XmlDsigExcC14NTransformUrl"};
+                    { Algorithm = SignedXml.XmlDsigExcC14NTransformUrl};
             
             // Load data, and ask for a memory return
             transform.LoadInput(_s);

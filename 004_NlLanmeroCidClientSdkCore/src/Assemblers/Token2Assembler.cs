@@ -85,7 +85,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
         {
             var state = new Token2AssemblerState();
 
-            var certificate = new X509Certificate2(certificateData);
+            using var certificate = new X509Certificate2(certificateData);
 
             var document = Open(signDataRequest.Data, out var namespaceManager);
             var assertionNode = document.SelectSingleNode("//saml:Assertion", namespaceManager);
@@ -189,7 +189,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
 
             var stream = node.OuterXml.ConvertToStream();
 
-            var canonicalizationTransform = new XmlDsigExcC14NTransform(false, inclusiveNamespacePrefix) { Algorithm = "SignedXml.XmlDsigExcC14NTransformUrl" };
+            var canonicalizationTransform = new XmlDsigExcC14NTransform(false, inclusiveNamespacePrefix) { Algorithm = SignedXml.XmlDsigExcC14NTransformUrl };
             canonicalizationTransform.LoadInput(stream);
             var output = (MemoryStream)canonicalizationTransform.GetOutput(typeof(MemoryStream));
             var hash = hashAlgorithm.Hash(output);

@@ -108,7 +108,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
         {
             var state = new Token3AssemblerState();
 
-            var certificate = new X509Certificate2(certificateData);
+            using var certificate = new X509Certificate2(certificateData);
             var document = Open(signDataRequest.Data, out var namespaceManager);
 
             var keyInfo = ConstructKeyInfo(certificate);
@@ -234,7 +234,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Assemblers
 
             var stream = node.OuterXml.ConvertToStream();
 
-            var canonicalizationTransform = new XmlDsigExcC14NTransform(false, inclusiveNamespacePrefix) { Algorithm = "SignedXml.XmlDsigExcC14NTransformUrl" };
+            var canonicalizationTransform = new XmlDsigExcC14NTransform(false, inclusiveNamespacePrefix) { Algorithm = SignedXml.XmlDsigExcC14NTransformUrl };
             canonicalizationTransform.LoadInput(stream);
             var output = (MemoryStream)canonicalizationTransform.GetOutput(typeof(MemoryStream));
             var hash = hashAlgorithm.Hash(output);

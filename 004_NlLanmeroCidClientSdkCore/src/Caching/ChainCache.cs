@@ -34,7 +34,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Caching
         public bool ContainsChainFor(X509Certificate2 certificate)
         {
             // Is the issuer key within the dictionary?
-            return _chains.ContainsKey(certificate.Issuer);
+            lock (_syncLock)
+                return _chains.ContainsKey(certificate.Issuer);
         }
 
         /// <summary>
@@ -54,7 +55,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Caching
             // A null or empty issuer never matches and yields null, the same result as an unknown
             // issuer.
             if (!string.IsNullOrEmpty(issuer))
-                _chains.TryGetValue(issuer, out rawChain);
+                lock (_syncLock)
+                    _chains.TryGetValue(issuer, out rawChain);
             return rawChain;
         }
 
@@ -63,10 +65,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Caching
             // Convert to X509 certificate and add
             var certificate = new X509Certificate2(Convert.FromBase64String(rawCertificate));
 
-            // Reading the dictionary before the lock only skips known issuers early; the check is
-            // repeated inside the lock so two callers cannot both add the same key.
+            // The dictionary is only read inside the lock, so two callers cannot both add the same
+            // key and no reader sees it while it changes.
             var issuer = certificate.Issuer;
-            if (string.IsNullOrEmpty(issuer) || _chains.ContainsKey(issuer))
+            if (string.IsNullOrEmpty(issuer))
                 return;
 
             // Start the critical section, a collection will be modified at this point.
@@ -90,9 +92,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Caching
 
             // Save the certificate with the values from the dictionary
             var issuer = certificate.Issuer;
-            // Same early exit as the string overload: a known or empty issuer leaves the cache
-            // untouched.
-            if (string.IsNullOrEmpty(issuer) || _chains.ContainsKey(issuer))
+            // Same early exit as the string overload: an empty issuer leaves the cache untouched.
+            if (string.IsNullOrEmpty(issuer))
                 return;
 
             // There is no key yet, so create a new one
@@ -121,18 +122,17 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Caching
 
             // There is no key yet, so create a new one
             // Start the critical section, a collection will be modified at this point.
-            if (!_chains.ContainsKey(issuer))
-                lock (_syncLock)
+            lock (_syncLock)
+            {
+                // Add new entry to the dictionary
+                if (!_chains.ContainsKey(issuer))
                 {
-                    // Add new entry to the dictionary
-                    if (!_chains.ContainsKey(issuer))
-                    {
-                        // The check inside the lock keeps a concurrent registration of the same
-                        // issuer from throwing on Add.
-                        _chains.Add(issuer, ToChain(chain));
-                        Persist(_chains);
-                    }
+                    // The check inside the lock keeps a concurrent registration of the same
+                    // issuer from throwing on Add.
+                    _chains.Add(issuer, ToChain(chain));
+                    Persist(_chains);
                 }
+            }
         }
 
         // When certs need to be added N-Layers deep, these certs are in X509 format

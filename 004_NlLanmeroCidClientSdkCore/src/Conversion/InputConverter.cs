@@ -49,8 +49,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Conversion
 
         public static Types.Options.RequestOptions ToInternalRequestOptions(Options.RequestOptions externalRequestOptions)
         {
-            // ExpirationDate is passed inward, but the reverse conversion in OutputConverter does
-            // not pass it back.
+            // ExpirationDate is passed inward, and OutputConverter passes it back.
             var internalRequestOptions = new Types.Options.RequestOptions(externalRequestOptions.Profile, ToInternalSignatureOptions(externalRequestOptions.SignatureOptions), ToInternalSignatureDisplayOptions(externalRequestOptions.SignatureDisplayOptions), ToInternalRequestDisplayOptions(externalRequestOptions.RequestDisplayOptions), externalRequestOptions.ExpirationDate);
             return internalRequestOptions;
         }
@@ -91,7 +90,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Conversion
 
         public static SignedDataBag ToExternalSignedDataBag(Core.Types.SignedDataBag internalSignedDataBag)
         {
-            var externalSignedDataBag = new SignedDataBag();
+            var externalSignedDataBag = new SignedDataBag(internalSignedDataBag.TransactionId);
             foreach (var internalSignedData in internalSignedDataBag.Values)
             {
                 externalSignedDataBag.Add(internalSignedData.Id, ToExternalSignedData(internalSignedData));

@@ -58,8 +58,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Conversion
 
         public static Options.RequestOptions ToExternalRequestOptions(Core.Types.Options.RequestOptions requestOptions)
         {
-            // ExpirationDate is not among the arguments, so it is lost in this direction.
-            var externalRequestOptions = new Options.RequestOptions(requestOptions.Profile, ToExternalSignatureOptions(requestOptions.SignatureOptions), ToExternalSignatureDisplayOptions(requestOptions.SignatureDisplayOptions), ToExternalRequestDisplayOptions(requestOptions.RequestDisplayOptions));
+            var externalRequestOptions = new Options.RequestOptions(requestOptions.Profile, ToExternalSignatureOptions(requestOptions.SignatureOptions), ToExternalSignatureDisplayOptions(requestOptions.SignatureDisplayOptions), ToExternalRequestDisplayOptions(requestOptions.RequestDisplayOptions), requestOptions.ExpirationDate);
             return externalRequestOptions;
         }
 

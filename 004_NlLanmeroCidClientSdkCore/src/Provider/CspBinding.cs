@@ -165,14 +165,21 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Provider
             var intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptKeyProvInfo)));
             Marshal.StructureToPtr(keyProv, intPtr, false);
 
-            // Set Certificate properties
-            if (!CertSetCertificateContextProperty(_certificate.Handle, CertKeyProvInfoPropId, 0, intPtr))
+            try
             {
-                // When this throws, the FreeHGlobal below is never reached.
-                throw new ApplicationException(
-                    string.Format("Failed to set certificate context property: 0x{0}", Marshal.GetLastWin32Error()));
+                // Set Certificate properties
+                if (!CertSetCertificateContextProperty(_certificate.Handle, CertKeyProvInfoPropId, 0, intPtr))
+                {
+                    throw new ApplicationException(
+                        string.Format("Failed to set certificate context property: 0x{0}", Marshal.GetLastWin32Error()));
+                }
             }
-            Marshal.FreeHGlobal(intPtr);
+            finally
+            {
+                // Frees the strings copied for the struct fields, then the block itself.
+                Marshal.DestroyStructure(intPtr, typeof(CryptKeyProvInfo));
+                Marshal.FreeHGlobal(intPtr);
+            }
         }
 
         /// <summary>

@@ -133,6 +133,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                 certificateWarnings.AddRange(ocspResult);
             }
 
+            certificateChain.Dispose();
             return certificateWarnings;
         }
 
@@ -149,7 +150,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                     }
                     else
                     {
-                        if (!certificateWarnings.Contains(CertificateWarning.NotTrusted))
+                        // An unknown or offline revocation status says nothing of trust; it only
+                        // gets its own translation below.
+                        if (!certificateWarnings.Contains(CertificateWarning.NotTrusted)
+                            && chainStatus.Status != X509ChainStatusFlags.RevocationStatusUnknown
+                            && chainStatus.Status != X509ChainStatusFlags.OfflineRevocation)
                         {
                             certificateWarnings.Add(CertificateWarning.NotTrusted);
                         }
@@ -172,6 +177,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
 
         private bool BuildChain(X509Certificate2 certificate, ValidationOptions options, ref X509Chain chain, X509CertificateCollection extraStore = null)
         {
+            chain?.Dispose();
             chain = new X509Chain
             {
                 ChainPolicy =
@@ -283,7 +289,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
             while (chainElementEnumerator.MoveNext())
             {
                 var chainElement = chainElementEnumerator.Current;
-                var warning = _revocationInformationStore.ValidateRevocation(chainElement.Certificate);
+                var warning = _revocationInformationStore.ValidateRevocation(chainElement.Certificate, FindIssuer(chainElement.Certificate, chain));
                 if (warning != null && !certificateWarnings.Contains(warning.Value))
                 {
                     certificateWarnings.Add(warning.Value);

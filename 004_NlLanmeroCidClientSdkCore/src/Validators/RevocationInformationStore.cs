@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -16,7 +17,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
             {
                 var data = File.ReadAllBytes(file);
                 var x509Crl = ParseCrl(data);
-                _x509Crls.Add(x509Crl.IssuerDN.ToString(), x509Crl);
+                // Of two lists from one issuer, the most recent one is kept.
+                var issuer = x509Crl.IssuerDN.ToString();
+                if (!_x509Crls.TryGetValue(issuer, out var known) || known.ThisUpdate < x509Crl.ThisUpdate)
+                    _x509Crls[issuer] = x509Crl;
             }
         }
 
@@ -26,12 +30,20 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
             return x509CrlParser.ReadCrl(data);
         }
 
-        internal CertificateWarning? ValidateRevocation(X509Certificate2 certificate)
+        internal CertificateWarning? ValidateRevocation(X509Certificate2 certificate, X509Certificate2 issuer)
         {
             var bouncyCert = new X509CertificateParser().ReadCertificate(certificate.GetRawCertData());
             if (_x509Crls.ContainsKey(bouncyCert.IssuerDN.ToString()))
             {
-                if (_x509Crls[bouncyCert.IssuerDN.ToString()].IsRevoked(bouncyCert))
+                // A list past its next update, or not signed by the certificate's issuer, is not
+                // trusted.
+                var x509Crl = _x509Crls[bouncyCert.IssuerDN.ToString()];
+                if (issuer == null || x509Crl.NextUpdate < DateTime.UtcNow || !IsSignedBy(x509Crl, issuer))
+                {
+                    return CertificateWarning.RevocationNotChecked;
+                }
+
+                if (x509Crl.IsRevoked(bouncyCert))
                 {
                     return CertificateWarning.Revoked;
                 }
@@ -40,6 +52,19 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
             }
             // Kennelijk CRL niet aanwezig
             return CertificateWarning.RevocationNotChecked;
+        }
+
+        private static bool IsSignedBy(X509Crl x509Crl, X509Certificate2 issuer)
+        {
+            try
+            {
+                x509Crl.Verify(new X509CertificateParser().ReadCertificate(issuer.GetRawCertData()).GetPublicKey());
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

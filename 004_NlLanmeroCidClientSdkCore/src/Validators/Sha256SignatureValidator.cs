@@ -27,8 +27,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Validators
                 fixedHash = RemoveDigestInfo(fixedHash);
             }
 
-            var x509Cert = new X509Certificate2(rawCertificate);
-            var pubKey = x509Cert.GetRSAPublicKey();
+            using var x509Cert = new X509Certificate2(rawCertificate);
+            using var pubKey = x509Cert.GetRSAPublicKey();
             return pubKey.VerifyHash(fixedHash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             
         }
