@@ -195,7 +195,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
             nameInfo = nameInfo.ToLower().Replace("www.", "");
 
-            if (!host.EndsWith(nameInfo))
+            if (host != nameInfo && !host.EndsWith("." + nameInfo, StringComparison.Ordinal))
                 return false;
 
             _serverCertificateWarnings = _certificateValidator.Validate(_serverCertificate);

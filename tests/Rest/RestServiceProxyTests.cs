@@ -3,11 +3,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Event;
@@ -224,6 +230,22 @@ namespace Security.Tests.Rest
                 Assert.Equal((SessionId, transactionId, "Error"), (cancelled.SessionId, cancelled.TransactionId, cancelled.Reason.ToString()));
         }
 
+        // The certificate's DNS name (without "www.") must be the host or a parent domain of it.
+        [Theory]
+        [InlineData("example.com", true)]
+        [InlineData("gateway.example.com", true)]
+        [InlineData("badexample.com", false)]
+        public void ServerCertificateNameMatchesHostOnDotBoundary(string host, bool accepted)
+        {
+            using var key = ECDsa.Create();
+            using var certificate = new CertificateRequest("CN=www.example.com", key, HashAlgorithmName.SHA256)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            var proxy = new ServiceProxy("http://127.0.0.1:1", null, new NullLogger(), "TestApp", false, new NoWarnings(), new ChainCache(), RevocationValidationType.Disabled, Guid.Empty);
+            var callback = typeof(WebServiceProxyBase).GetMethod("OnServerCertificateValdationCallback", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Assert.Equal(accepted, callback.Invoke(proxy, new object[] { host, certificate, new X509Chain(), SslPolicyErrors.None }));
+        }
+
         private static string FailedData(Guid transactionId, string status) =>
             $@"{{""transactionId"":""{transactionId}"",""sessionId"":""{SessionId}"",""username"":null,""status"":""{status}""}}";
 
@@ -239,6 +261,13 @@ namespace Security.Tests.Rest
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
             try { return ((IPEndPoint)socket.LocalEndpoint).Port; } finally { socket.Stop(); }
+        }
+
+        private sealed class NoWarnings : ICertificateValidator
+        {
+            public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(byte[] certificateBytes) => new();
+            public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(string certificate) => new();
+            public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(X509Certificate2 certificate) => new();
         }
 
         private sealed class NullLogger : ILogger
