@@ -445,7 +445,11 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 		// failed event.
 		if (!response.IsSuccessStatusCode)
         {
-			HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Error);
+			// A local id is forgotten and its failure goes to the internal handler, as for events.
+			if (_localTransactions.TryRemove(transactionId, out _))
+				HandleInternalTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.Error);
+			else
+				HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Error);
 			_logger.LogError($"SubitBag ({invocationId}|{sessionId}|{transactionId}) ResponseContent: {content}");
             return;
         }
@@ -453,15 +457,15 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     /// <summary>
     /// The id is recorded before submitting so that an event arriving quickly is already routed to
-    /// the internal handlers. With local false this overload does nothing.
+    /// the internal handlers. With local false the bag is submitted for the public handlers.
     /// </summary>
     public override void SubmitBag(Guid sessionId, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag, bool local)
     {
         if (local)
         {
             _localTransactions.TryAdd(transactionId, transactionId);
-            SubmitBag(sessionId, invocationId, transactionId, signDataRequestBag);
         }
+        SubmitBag(sessionId, invocationId, transactionId, signDataRequestBag);
     }
 
 	/// <summary>

@@ -230,6 +230,25 @@ namespace Security.Tests.Rest
                 Assert.Equal((SessionId, transactionId, "Error"), (cancelled.SessionId, cancelled.TransactionId, cancelled.Reason.ToString()));
         }
 
+        // Either local flag posts the bag; a refused POST reaches the callbacks that flag routes to.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task SubmitBagWithLocalFlagPostsAndReportsRefusal(bool local)
+        {
+            var url = $"http://127.0.0.1:{FreePort()}";
+            var proxy = NewProxy(url);
+            var calls = new List<string>();
+            proxy.TransactionCancelled += (s, e) => calls.Add("Cancelled");
+            proxy.InternalTransactionCancelled += (s, e) => calls.Add("InternalCancelled");
+
+            var path = await Answer(url, () => proxy.SubmitBag(SessionId, Guid.NewGuid(), Guid.NewGuid(), NewBag(), local), 500, "{}");
+            proxy.Stop();
+
+            Assert.EndsWith("/v1/transactions", path);
+            Assert.Equal(local ? "InternalCancelled" : "Cancelled", Assert.Single(calls));
+        }
+
         // The certificate's DNS name (without "www.") must be the host or a parent domain of it.
         [Theory]
         [InlineData("example.com", true)]
@@ -244,6 +263,23 @@ namespace Security.Tests.Rest
             var callback = typeof(WebServiceProxyBase).GetMethod("OnServerCertificateValdationCallback", BindingFlags.NonPublic | BindingFlags.Instance);
 
             Assert.Equal(accepted, callback.Invoke(proxy, new object[] { host, certificate, new X509Chain(), SslPolicyErrors.None }));
+        }
+
+        // Runs call while a loopback listener stands in for the gateway, answers the one request the
+        // call must make, and gives back that request's path.
+        private static async Task<string> Answer(string url, Action call, int status, string body)
+        {
+            using var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            var run = Task.Run(call);
+            var request = listener.GetContextAsync();
+            Assert.Same(request, await Task.WhenAny(request, run));
+            var context = await request;
+            context.Response.StatusCode = status;
+            using (var writer = new StreamWriter(context.Response.OutputStream)) writer.Write(body);
+            await run;
+            return context.Request.Url.AbsolutePath;
         }
 
         private static string FailedData(Guid transactionId, string status) =>
