@@ -308,9 +308,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         }
 
 
-        // The session resource is read with the same shape as the session-opened event. Unlike the
-        // event path, this path has no null check on MetaData, so the foreach throws if it is
-        // absent.
+        // The session resource is read with the same shape as the session-opened event. As on the
+        // event path, MetaData may be absent and then gives empty metadata.
         var sessionOpenedResponse = JsonSerializer.Deserialize<SessionOpenedResponse>(content, _jsonSerializerOptions);
 
         var signerCertificates = new List<Certificate>();
@@ -334,8 +333,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         }
 
         var meta = new Dictionary<string, string>();
-        foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
-            meta.Add(keyValuePair.Key, keyValuePair.Value);
+        if (sessionOpenedResponse?.MetaData != null)
+            foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
+                meta.Add(keyValuePair.Key, keyValuePair.Value);
         var secureElement = new SecureElement(meta, signerCertificates, signerAttributes);
         HandleSecureElementRetrieved(sessionId, invocationId, secureElement);
     }
@@ -567,8 +567,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         }
 
         var meta = new Dictionary<string, string>();
-        foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
-            meta.Add(keyValuePair.Key, keyValuePair.Value);
+        if (sessionOpenedResponse?.MetaData != null)
+            foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
+                meta.Add(keyValuePair.Key, keyValuePair.Value);
         var secureElement = new SecureElement(meta, signerCertificates, signerAttributes);
 
         HandleSessionRetrieved(sessionId, invocationId, secureElement);

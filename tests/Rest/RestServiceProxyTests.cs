@@ -249,6 +249,28 @@ namespace Security.Tests.Rest
             Assert.Equal(local ? "InternalCancelled" : "Cancelled", Assert.Single(calls));
         }
 
+        // The session resource may lack metaData, as the session-opened event may.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task SessionWithoutMetaDataIsRetrieved(bool secureElement)
+        {
+            var url = $"http://127.0.0.1:{FreePort()}";
+            var proxy = NewProxy(url);
+            SecureElement element = null;
+            proxy.SecureElementRetrieved += (s, e) => element = e.SecureElement;
+            proxy.SessionRetrieved += (s, e) => element = e.SecureElement;
+
+            await Answer(url, () =>
+            {
+                if (secureElement) proxy.RetrieveSecureElement(SessionId, Guid.NewGuid());
+                else proxy.RetrieveSession(SessionId, Guid.NewGuid());
+            }, 200, $@"{{""sessionId"":""{SessionId}"",""signerClientCertificates"":[],""signerAttributes"":[]}}");
+            proxy.Stop();
+
+            Assert.Empty(element.MetaData);
+        }
+
         // The certificate's DNS name (without "www.") must be the host or a parent domain of it.
         [Theory]
         [InlineData("example.com", true)]
