@@ -230,6 +230,17 @@ namespace Security.Tests.Rest
                 Assert.Equal((SessionId, transactionId, "Error"), (cancelled.SessionId, cancelled.TransactionId, cancelled.Reason.ToString()));
         }
 
+        [Fact]
+        public void SerializeSendsTheExpirationDateSet()
+        {
+            var bag = NewBag();
+            bag.RequestOptions.ExpirationDate = new DateTime(2030, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc);
+
+            var json = JsonDocument.Parse(SignDataRequestBagExtension.Serialize(SessionId, Guid.NewGuid(), bag)).RootElement;
+
+            Assert.Equal("2030-01-02T03:04:05.678Z", json.GetProperty("SignDataRequestBag").GetProperty("RequestOptions").GetProperty("ExpirationDate").GetString());
+        }
+
         // Either local flag posts the bag; a refused POST reaches the callbacks that flag routes to.
         [Theory]
         [InlineData(true)]

@@ -130,7 +130,10 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction
                         signDataRequestBag.RequestOptions.RequestDisplayOptions.PropertyBag?.Select(
                             pair => new c<string, string>(pair.Key, pair.Value)).ToArray()
                     ),
-                    DateTime.UtcNow.AddMinutes(10).ToString(datetimeFormat)
+                    // An unset expiry (MinValue) gets ten minutes from now.
+                    (signDataRequestBag.RequestOptions.ExpirationDate == DateTime.MinValue
+                        ? DateTime.UtcNow.AddMinutes(10)
+                        : signDataRequestBag.RequestOptions.ExpirationDate.ToUniversalTime()).ToString(datetimeFormat)
                     ),   
                 DateTime.UtcNow.ToString(datetimeFormat)
             );
