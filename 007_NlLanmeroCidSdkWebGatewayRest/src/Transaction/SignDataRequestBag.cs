@@ -13,7 +13,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Transaction
         /// <summary>
         /// The generation timestamp for this data object.
         /// </summary>
-        public DateTime Instant => DateTime.UtcNow.AddDays(1);
+        public DateTime Instant { get; } = DateTime.UtcNow;
 
         public Guid TransactionId { get; set; }
 
