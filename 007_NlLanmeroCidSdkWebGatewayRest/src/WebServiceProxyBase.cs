@@ -127,7 +127,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
             {
                 // Blocks the calling thread until the acknowledgement completes.
                 _restClient.PostAsync($"{_restUrl}/v1/events/{messageId}/acknowledge", null).GetAwaiter()
-                    .GetResult();
+                    .GetResult().EnsureSuccessStatusCode();
             }
         }
 
