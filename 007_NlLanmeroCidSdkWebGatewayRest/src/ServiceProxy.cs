@@ -308,9 +308,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         }
 
 
-        // The session resource is read with the same shape as the session-opened event. Unlike the
-        // event path, this path has no null check on MetaData, so the foreach throws if it is
-        // absent.
+        // The session resource is read with the same shape as the session-opened event. As on the
+        // event path, MetaData may be absent and then gives empty metadata.
         var sessionOpenedResponse = JsonSerializer.Deserialize<SessionOpenedResponse>(content, _jsonSerializerOptions);
 
         var signerCertificates = new List<Certificate>();
@@ -334,8 +333,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         }
 
         var meta = new Dictionary<string, string>();
-        foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
-            meta.Add(keyValuePair.Key, keyValuePair.Value);
+        if (sessionOpenedResponse?.MetaData != null)
+            foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
+                meta.Add(keyValuePair.Key, keyValuePair.Value);
         var secureElement = new SecureElement(meta, signerCertificates, signerAttributes);
         HandleSecureElementRetrieved(sessionId, invocationId, secureElement);
     }
@@ -445,7 +445,11 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 		// failed event.
 		if (!response.IsSuccessStatusCode)
         {
-			HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Error);
+			// A local id is forgotten and its failure goes to the internal handler, as for events.
+			if (_localTransactions.TryRemove(transactionId, out _))
+				HandleInternalTransactionCancelled(sessionId, invocationId, transactionId, TransactionCancelledReason.Error);
+			else
+				HandleTransactionCancelled(sessionId, transactionId, TransactionCancelledReason.Error);
 			_logger.LogError($"SubitBag ({invocationId}|{sessionId}|{transactionId}) ResponseContent: {content}");
             return;
         }
@@ -453,15 +457,15 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
 
     /// <summary>
     /// The id is recorded before submitting so that an event arriving quickly is already routed to
-    /// the internal handlers. With local false this overload does nothing.
+    /// the internal handlers. With local false the bag is submitted for the public handlers.
     /// </summary>
     public override void SubmitBag(Guid sessionId, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag, bool local)
     {
         if (local)
         {
             _localTransactions.TryAdd(transactionId, transactionId);
-            SubmitBag(sessionId, invocationId, transactionId, signDataRequestBag);
         }
+        SubmitBag(sessionId, invocationId, transactionId, signDataRequestBag);
     }
 
 	/// <summary>
@@ -563,8 +567,9 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest
         }
 
         var meta = new Dictionary<string, string>();
-        foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
-            meta.Add(keyValuePair.Key, keyValuePair.Value);
+        if (sessionOpenedResponse?.MetaData != null)
+            foreach (var keyValuePair in sessionOpenedResponse?.MetaData)
+                meta.Add(keyValuePair.Key, keyValuePair.Value);
         var secureElement = new SecureElement(meta, signerCertificates, signerAttributes);
 
         HandleSessionRetrieved(sessionId, invocationId, secureElement);

@@ -3,11 +3,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest;
 using Nl.Lanmero.Cid.Sdk.Web.Gateway.Rest.Event;
@@ -224,6 +230,91 @@ namespace Security.Tests.Rest
                 Assert.Equal((SessionId, transactionId, "Error"), (cancelled.SessionId, cancelled.TransactionId, cancelled.Reason.ToString()));
         }
 
+        [Fact]
+        public void SerializeSendsTheExpirationDateSet()
+        {
+            var bag = NewBag();
+            bag.RequestOptions.ExpirationDate = new DateTime(2030, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc);
+
+            var json = JsonDocument.Parse(SignDataRequestBagExtension.Serialize(SessionId, Guid.NewGuid(), bag)).RootElement;
+
+            Assert.Equal("2030-01-02T03:04:05.678Z", json.GetProperty("SignDataRequestBag").GetProperty("RequestOptions").GetProperty("ExpirationDate").GetString());
+        }
+
+        // Either local flag posts the bag; a refused POST reaches the callbacks that flag routes to.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task SubmitBagWithLocalFlagPostsAndReportsRefusal(bool local)
+        {
+            var url = $"http://127.0.0.1:{FreePort()}";
+            var proxy = NewProxy(url);
+            var calls = new List<string>();
+            proxy.TransactionCancelled += (s, e) => calls.Add("Cancelled");
+            proxy.InternalTransactionCancelled += (s, e) => calls.Add("InternalCancelled");
+
+            var path = await Answer(url, () => proxy.SubmitBag(SessionId, Guid.NewGuid(), Guid.NewGuid(), NewBag(), local), 500, "{}");
+            proxy.Stop();
+
+            Assert.EndsWith("/v1/transactions", path);
+            Assert.Equal(local ? "InternalCancelled" : "Cancelled", Assert.Single(calls));
+        }
+
+        // The session resource may lack metaData, as the session-opened event may.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task SessionWithoutMetaDataIsRetrieved(bool secureElement)
+        {
+            var url = $"http://127.0.0.1:{FreePort()}";
+            var proxy = NewProxy(url);
+            SecureElement element = null;
+            proxy.SecureElementRetrieved += (s, e) => element = e.SecureElement;
+            proxy.SessionRetrieved += (s, e) => element = e.SecureElement;
+
+            await Answer(url, () =>
+            {
+                if (secureElement) proxy.RetrieveSecureElement(SessionId, Guid.NewGuid());
+                else proxy.RetrieveSession(SessionId, Guid.NewGuid());
+            }, 200, $@"{{""sessionId"":""{SessionId}"",""signerClientCertificates"":[],""signerAttributes"":[]}}");
+            proxy.Stop();
+
+            Assert.Empty(element.MetaData);
+        }
+
+        // The certificate's DNS name (without "www.") must be the host or a parent domain of it.
+        [Theory]
+        [InlineData("example.com", true)]
+        [InlineData("gateway.example.com", true)]
+        [InlineData("badexample.com", false)]
+        public void ServerCertificateNameMatchesHostOnDotBoundary(string host, bool accepted)
+        {
+            using var key = ECDsa.Create();
+            using var certificate = new CertificateRequest("CN=www.example.com", key, HashAlgorithmName.SHA256)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            var proxy = new ServiceProxy("http://127.0.0.1:1", null, new NullLogger(), "TestApp", false, new NoWarnings(), new ChainCache(), RevocationValidationType.Disabled, Guid.Empty);
+            var callback = typeof(WebServiceProxyBase).GetMethod("OnServerCertificateValdationCallback", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Assert.Equal(accepted, callback.Invoke(proxy, new object[] { host, certificate, new X509Chain(), SslPolicyErrors.None }));
+        }
+
+        // Runs call while a loopback listener stands in for the gateway, answers the one request the
+        // call must make, and gives back that request's path.
+        private static async Task<string> Answer(string url, Action call, int status, string body)
+        {
+            using var listener = new HttpListener();
+            listener.Prefixes.Add(url + "/");
+            listener.Start();
+            var run = Task.Run(call);
+            var request = listener.GetContextAsync();
+            Assert.Same(request, await Task.WhenAny(request, run));
+            var context = await request;
+            context.Response.StatusCode = status;
+            using (var writer = new StreamWriter(context.Response.OutputStream)) writer.Write(body);
+            await run;
+            return context.Request.Url.AbsolutePath;
+        }
+
         private static string FailedData(Guid transactionId, string status) =>
             $@"{{""transactionId"":""{transactionId}"",""sessionId"":""{SessionId}"",""username"":null,""status"":""{status}""}}";
 
@@ -239,6 +330,13 @@ namespace Security.Tests.Rest
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
             try { return ((IPEndPoint)socket.LocalEndpoint).Port; } finally { socket.Stop(); }
+        }
+
+        private sealed class NoWarnings : ICertificateValidator
+        {
+            public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(byte[] certificateBytes) => new();
+            public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(string certificate) => new();
+            public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(X509Certificate2 certificate) => new();
         }
 
         private sealed class NullLogger : ILogger
