@@ -25,6 +25,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             // A fresh options object per instance, so changes made through one configuration never
             // show up in another.
             SignatureValidationOptions = new SignatureValidationOptions();
+            ServerCertificateValidationOptions = new ServerCertificateValidationOptions();
             Url = url;
             ClientCertificate = clientCertificate;
             ApplicationName = applicationName;
@@ -49,6 +50,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         )
         {
             SignatureValidationOptions = new SignatureValidationOptions();
+            ServerCertificateValidationOptions = new ServerCertificateValidationOptions();
             Url = url;
             ClientCertificate = clientCertificate;
             ApplicationName = applicationName;
