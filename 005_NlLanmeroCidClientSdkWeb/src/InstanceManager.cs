@@ -28,7 +28,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
 
         /// <summary>
         /// All dictionaries are static and keyed by instance name. An entry stays until Dispose is
-        /// called on any handle carrying that name.
+        /// called on any handle made for that initialization of the name.
         /// </summary>
         private static Dictionary<string, IServiceProxy> _serviceProxyDictionary = new Dictionary<string, IServiceProxy>();
 
@@ -87,6 +87,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// Dispose, which then finds the dictionary entries already removed.
         /// </summary>
         private bool _disposed = false;
+
+        /// <summary>
+        /// The logger of the initialization this handle was made for. Each initialization builds
+        /// its own, so Dispose can tell a later initialization of the same name apart.
+        /// </summary>
+        private ILogger _logger;
 
         private InstanceManager()
         {
@@ -427,13 +433,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         public static IInstanceManager Instance(string instanceName = "DefaultInstance")
         {
-            // Only the configuration key is checked. A handle is cheap: it carries just the name.
+            // Only the configuration key is checked. A handle is cheap: it carries just the name and
+            // the logger of the current initialization.
             if (!_configurationDictionary.ContainsKey(instanceName))
                 throw new InvocationException("The instance manager is not initialized.");
 
             // A new object on every call. Disposing any of these handles tears down the shared
-            // components for the name.
-            return new InstanceManager() { InstanceName = instanceName };
+            // components for the name, unless the name was initialized again since.
+            return new InstanceManager() { InstanceName = instanceName, _logger = _loggerDictionary.GetValueOrDefault(instanceName) };
         }
 
         /// <summary>
@@ -626,8 +633,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                 return;
             }
 
-            // Tears down the named instance for all handles, not just this one.
-            if (disposing)
+            // Tears down the named instance for all handles, not just this one, but leaves a later
+            // initialization of the name alone.
+            if (disposing && _loggerDictionary.GetValueOrDefault(InstanceName) == _logger)
             {
                 // Dispose managed resources
                 _loggerDictionary.TryGetValue(InstanceName, out var logger);
