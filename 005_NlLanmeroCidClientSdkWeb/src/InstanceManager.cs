@@ -28,7 +28,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
 
         /// <summary>
         /// All dictionaries are static and keyed by instance name. An entry stays until Dispose is
-        /// called on any handle made for that initialization of the name.
+        /// called on any handle made for that initialization of the name, or the initialization fails.
         /// </summary>
         private static Dictionary<string, IServiceProxy> _serviceProxyDictionary = new Dictionary<string, IServiceProxy>();
 
@@ -111,7 +111,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             // while this one waited.
             if (!_configurationDictionary.ContainsKey(instanceName))
             {
-                lock (Lock)
+                lock (Lock) try
                 {
                     if (!_configurationDictionary.ContainsKey(instanceName))
                     {
@@ -184,10 +184,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         var signRequestBasStore = new MemorySignRequestBagBagStore();
                         _signRequestBagStoreDictionary.Add(instanceName, signRequestBasStore);
 
-                        // The configuration key is what Instance() and the getters test for
-                        // "initialized". From this point the name counts as initialized.
-                        _configurationDictionary.Add(instanceName, configuration);
-
                         // This field is static and shared by all names, so each call replaces the
                         // environments for every instance.
                         _environments = environments;
@@ -219,6 +215,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         _transactionClientDictionary.Add(instanceName, transactionClient);
                         sessionClient.TransactionClient = transactionClient;
                         transactionClient.SessionClient = sessionClient;
+
+                        // The configuration key is what Instance() and the getters test for
+                        // "initialized". Added last, so the name only counts as initialized once
+                        // every component above is in place.
+                        _configurationDictionary.Add(instanceName, configuration);
                     }
                     else
                     {
@@ -226,6 +227,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         // the wait for the lock.
                         throw new InvocationException("The instance manager is already initialized.");
                     }
+                }
+                catch when (!_configurationDictionary.ContainsKey(instanceName))
+                {
+                    // A start that failed part way releases what it had started, so the name can
+                    // be initialized again.
+                    new InstanceManager() { InstanceName = instanceName, _logger = _loggerDictionary.GetValueOrDefault(instanceName) }.Dispose();
+                    throw;
                 }
             }
             else
@@ -264,7 +272,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             // Same double-checked pattern as InitializeClient; see there.
             if (!_configurationDictionary.ContainsKey(instanceName))
             {
-                lock (Lock)
+                lock (Lock) try
                 {
                     if (!_configurationDictionary.ContainsKey(instanceName))
                     {
@@ -416,6 +424,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     {
                         throw new InvocationException("The instance manager is already initialized.");
                     }
+                }
+                catch when (!_configurationDictionary.ContainsKey(instanceName))
+                {
+                    // A start that failed part way releases what it had started, so the name can
+                    // be initialized again.
+                    new InstanceManager() { InstanceName = instanceName, _logger = _loggerDictionary.GetValueOrDefault(instanceName) }.Dispose();
+                    throw;
                 }
             }
             else

@@ -69,6 +69,19 @@ namespace Security.Tests.Web
 
             harness.Applicant.Dispose();
             Assert.Throws<InvocationException>(() => InstanceManager.Instance(name).SessionManager);
+
+            // A failed start leaves the name free, and a handle from before the name was started
+            // again leaves the new start alone.
+            var again = "again-" + Guid.NewGuid();
+            var configuration = new Configuration(harness.Gateway.Address.ToString(), harness.ApplicantCertificate, "TestApp");
+            Assert.Throws<UriFormatException>(() => InstanceManager.Initialize(new Configuration("not a url", harness.ApplicantCertificate, "TestApp"), again));
+            InstanceManager.Initialize(configuration, again);
+            var stale = InstanceManager.Instance(again);
+            InstanceManager.Instance(again).Dispose();
+            InstanceManager.Initialize(configuration, again);
+            stale.Dispose();
+            using var current = InstanceManager.Instance(again);
+            Assert.NotNull(current.SessionManager);
         }
 
         [Fact]
