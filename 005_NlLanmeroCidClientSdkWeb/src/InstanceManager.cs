@@ -671,7 +671,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     {
                         logger?.LogError("Exception while calling service proxy dispose.", e);
                     }
-                    serviceProxyFactory?.Dispose();
                     _serviceProxyFactoryDictionary.Remove(InstanceName);
                 }
 
