@@ -637,7 +637,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         public void Dispose()
         {
-            Dispose(true);
+            // Under the initialization lock, so a teardown never runs into an initialization.
+            lock (Lock)
+            {
+                Dispose(true);
+            }
             GC.SuppressFinalize(this);
         }
 
