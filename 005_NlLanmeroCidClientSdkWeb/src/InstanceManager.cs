@@ -28,7 +28,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
 
         /// <summary>
         /// All dictionaries are static and keyed by instance name. An entry stays until Dispose is
-        /// called on any handle carrying that name.
+        /// called on any handle made for that initialization of the name, or the initialization fails.
         /// </summary>
         private static Dictionary<string, IServiceProxy> _serviceProxyDictionary = new Dictionary<string, IServiceProxy>();
 
@@ -88,6 +88,12 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         private bool _disposed = false;
 
+        /// <summary>
+        /// The logger of the initialization this handle was made for. Each initialization builds
+        /// its own, so Dispose can tell a later initialization of the same name apart.
+        /// </summary>
+        private ILogger _logger;
+
         private InstanceManager()
         {
 
@@ -105,7 +111,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             // while this one waited.
             if (!_configurationDictionary.ContainsKey(instanceName))
             {
-                lock (Lock)
+                lock (Lock) try
                 {
                     if (!_configurationDictionary.ContainsKey(instanceName))
                     {
@@ -178,10 +184,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         var signRequestBasStore = new MemorySignRequestBagBagStore();
                         _signRequestBagStoreDictionary.Add(instanceName, signRequestBasStore);
 
-                        // The configuration key is what Instance() and the getters test for
-                        // "initialized". From this point the name counts as initialized.
-                        _configurationDictionary.Add(instanceName, configuration);
-
                         // This field is static and shared by all names, so each call replaces the
                         // environments for every instance.
                         _environments = environments;
@@ -213,6 +215,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         _transactionClientDictionary.Add(instanceName, transactionClient);
                         sessionClient.TransactionClient = transactionClient;
                         transactionClient.SessionClient = sessionClient;
+
+                        // The configuration key is what Instance() and the getters test for
+                        // "initialized". Added last, so the name only counts as initialized once
+                        // every component above is in place.
+                        _configurationDictionary.Add(instanceName, configuration);
                     }
                     else
                     {
@@ -220,6 +227,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         // the wait for the lock.
                         throw new InvocationException("The instance manager is already initialized.");
                     }
+                }
+                catch when (!_configurationDictionary.ContainsKey(instanceName))
+                {
+                    // A start that failed part way releases what it had started, so the name can
+                    // be initialized again.
+                    new InstanceManager() { InstanceName = instanceName, _logger = _loggerDictionary.GetValueOrDefault(instanceName) }.Dispose();
+                    throw;
                 }
             }
             else
@@ -258,7 +272,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
             // Same double-checked pattern as InitializeClient; see there.
             if (!_configurationDictionary.ContainsKey(instanceName))
             {
-                lock (Lock)
+                lock (Lock) try
                 {
                     if (!_configurationDictionary.ContainsKey(instanceName))
                     {
@@ -411,6 +425,13 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                         throw new InvocationException("The instance manager is already initialized.");
                     }
                 }
+                catch when (!_configurationDictionary.ContainsKey(instanceName))
+                {
+                    // A start that failed part way releases what it had started, so the name can
+                    // be initialized again.
+                    new InstanceManager() { InstanceName = instanceName, _logger = _loggerDictionary.GetValueOrDefault(instanceName) }.Dispose();
+                    throw;
+                }
             }
             else
             {
@@ -427,13 +448,14 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         public static IInstanceManager Instance(string instanceName = "DefaultInstance")
         {
-            // Only the configuration key is checked. A handle is cheap: it carries just the name.
+            // Only the configuration key is checked. A handle is cheap: it carries just the name and
+            // the logger of the current initialization.
             if (!_configurationDictionary.ContainsKey(instanceName))
                 throw new InvocationException("The instance manager is not initialized.");
 
             // A new object on every call. Disposing any of these handles tears down the shared
-            // components for the name.
-            return new InstanceManager() { InstanceName = instanceName };
+            // components for the name, unless the name was initialized again since.
+            return new InstanceManager() { InstanceName = instanceName, _logger = _loggerDictionary.GetValueOrDefault(instanceName) };
         }
 
         /// <summary>
@@ -615,7 +637,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
         /// </summary>
         public void Dispose()
         {
-            Dispose(true);
+            // Under the initialization lock, so a teardown never runs into an initialization.
+            lock (Lock)
+            {
+                Dispose(true);
+            }
             GC.SuppressFinalize(this);
         }
 
@@ -626,8 +652,9 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                 return;
             }
 
-            // Tears down the named instance for all handles, not just this one.
-            if (disposing)
+            // Tears down the named instance for all handles, not just this one, but leaves a later
+            // initialization of the name alone.
+            if (disposing && _loggerDictionary.GetValueOrDefault(InstanceName) == _logger)
             {
                 // Dispose managed resources
                 _loggerDictionary.TryGetValue(InstanceName, out var logger);
@@ -648,7 +675,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Web
                     {
                         logger?.LogError("Exception while calling service proxy dispose.", e);
                     }
-                    serviceProxyFactory?.Dispose();
                     _serviceProxyFactoryDictionary.Remove(InstanceName);
                 }
 
