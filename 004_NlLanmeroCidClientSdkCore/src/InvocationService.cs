@@ -45,7 +45,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
         private Queue Queue { get; set; }
 
-        private ConcurrentBag<CommandExecutionWrapper> WaitQueue { get; set; }
+        private ConcurrentDictionary<CommandExecutionWrapper, bool> WaitQueue { get; set; }
 
         /// <summary>
         /// The unlocked check is a cheap fast path, and the check inside the lock stops two callers
@@ -61,7 +61,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     // Check if service is not started somewhere in between.
                     if (this.Status == ServiceStatus.Stopped)
                     {
-                        this.WaitQueue = new ConcurrentBag<CommandExecutionWrapper>();
+                        this.WaitQueue = new ConcurrentDictionary<CommandExecutionWrapper, bool>();
                         this.Queue = new Queue();
                         var queueThread = new ThreadStart(this.QueueEntryHandler);
                         var waitQueueThread = new ThreadStart(this.WaitQueueEntryHandler);
@@ -93,7 +93,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     if (this.Status == ServiceStatus.Running)
                     {
                         // Nulling the wait queue makes later Wait calls no-ops through the
-                        // null-conditional Add.
+                        // null-conditional TryAdd.
                         this.WaitQueue = null;
                         // Disposing the queue makes the blocked Dequeue return null, which lets
                         // the worker loop see Stopped and exit.
@@ -162,7 +162,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         {
             while (this.Status == ServiceStatus.Running)
             {
-                foreach (var item in this.WaitQueue.Where(p => p.ExecutionInfo.CanExecute && p.Enqueued.AddSeconds(15) <= DateTime.UtcNow))
+                foreach (var item in this.WaitQueue.Keys.Where(p => p.ExecutionInfo.CanExecute && p.Enqueued.AddSeconds(15) <= DateTime.UtcNow))
                 {
                     if (this._logger?.LogLevel >= LogLevel.Verbose)
                     {
@@ -172,9 +172,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     {
                         return;
                     }
-                    // TryTake removes an arbitrary element, not necessarily item, but item is the
-                    // one that gets handled afterwards.
-                    if (this.WaitQueue.TryTake(out var waitItem))
+                    // TryRemove takes out exactly the due item that gets handled afterwards.
+                    if (this.WaitQueue.TryRemove(item, out _))
                     {
                         if (item.Expired == false)
                         {
@@ -294,7 +293,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 }
                 // The timestamp restarts the 15-second retry delay each time a command is parked.
                 commandExecutionWrapper.Enqueued = DateTime.UtcNow;
-                this.WaitQueue?.Add(commandExecutionWrapper);
+                this.WaitQueue?.TryAdd(commandExecutionWrapper, true);
             }
             catch { }
         }

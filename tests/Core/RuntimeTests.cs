@@ -1,0 +1,63 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Nl.Lanmero.Cid.Client.Sdk.Core;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
+using Xunit;
+
+namespace Security.Tests.Core
+{
+    public class RuntimeTests
+    {
+        [Fact]
+        public void InvocationServiceRunsEachParkedCommandOnce()
+        {
+            using var service = new InvocationService();
+            service.Start();
+            var waiting = new TestCommand { CanExecute = false };
+            var due = new TestCommand { CanExecute = false };
+            service.Execute(waiting, waiting);
+            service.Execute(due, due);
+            due.CanExecute = true;
+
+            // Both commands are retried from the wait queue 15 s after they were parked.
+            Assert.True(due.Executed.Wait(TimeSpan.FromSeconds(25)));
+            waiting.CanExecute = true;
+            Assert.True(waiting.Executed.Wait(TimeSpan.FromSeconds(5)));
+            Thread.Sleep(1500);
+            Assert.Equal(1, due.Count);
+            Assert.Equal(1, waiting.Count);
+        }
+
+        private sealed class TestCommand : ICommand, IExecutionInfo
+        {
+            private static int running;
+
+            public static int MostRunning;
+
+            public volatile bool CanExecute;
+
+            public int Duration;
+
+            public int Count;
+
+            public readonly ManualResetEventSlim Executed = new ManualResetEventSlim();
+
+            public Guid InvocationId { get; set; } = Guid.NewGuid();
+
+            bool IExecutionInfo.CanExecute => CanExecute;
+
+            public ExecutionMode ExecutionMode => ExecutionMode.SingleThreaded;
+
+            public void Execute()
+            {
+                var now = Interlocked.Increment(ref running);
+                if (now > MostRunning) MostRunning = now;
+                Thread.Sleep(Duration);
+                Interlocked.Decrement(ref running);
+                Interlocked.Increment(ref Count);
+                Executed.Set();
+            }
+        }
+    }
+}
