@@ -92,14 +92,22 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     // Check if service is not stopped somewhere in between.
                     if (this.Status == ServiceStatus.Running)
                     {
-                        // Nulling the wait queue makes later Wait calls no-ops through the
-                        // null-conditional TryAdd.
-                        this.WaitQueue = null;
+                        // Status turns Stopped first, and both workers are woken and joined
+                        // before the queues are nulled, so neither reads a null queue nor runs
+                        // on beside the workers of a following Start.
+                        this.Status = ServiceStatus.Stopped;
                         // Disposing the queue makes the blocked Dequeue return null, which lets
                         // the worker loop see Stopped and exit.
                         this.Queue?.Dispose();
+                        this.WaitQueueAutoResetEvent?.Set();
+                        if (Thread.CurrentThread != this.QueueWorkerThread) this.QueueWorkerThread?.Join();
+                        if (Thread.CurrentThread != this.WaitQueueWorkerThread) this.WaitQueueWorkerThread?.Join();
+                        // Nulling the wait queue makes later Wait calls no-ops through the
+                        // null-conditional TryAdd.
+                        this.WaitQueue = null;
                         this.Queue = null;
-                        this.Status = ServiceStatus.Stopped;
+                        this.WaitQueueAutoResetEvent?.Dispose();
+                        this.WaitQueueAutoResetEvent = null;
                     }
                 }
             }
@@ -183,7 +191,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                         }
                     }
                 }
-                // Waits 1000 ms between scans. Dispose sets the event so the loop can see Stopped
+                // Waits 1000 ms between scans. Stop sets the event so the loop can see Stopped
                 // without waiting out the timeout.
                 this.WaitQueueAutoResetEvent.WaitOne(1000);
             }
@@ -308,6 +316,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         {
             if (disposing)
             {
+                this.Stop();
                 this.Status = ServiceStatus.Stopped;
                 WaitQueueAutoResetEvent?.Set();
                 this.Queue?.Dispose();

@@ -29,6 +29,24 @@ namespace Security.Tests.Core
             Assert.Equal(1, waiting.Count);
         }
 
+        [Fact]
+        public void InvocationServiceRestartedRunsQueuedCommandsOneAtATime()
+        {
+            using var service = new InvocationService();
+            service.Start();
+            Thread.Sleep(100);
+            service.Stop();
+            service.Start();
+            var commands = Enumerable.Range(0, 3).Select(_ => new TestCommand { CanExecute = true, Duration = 200 }).ToArray();
+            foreach (var command in commands)
+            {
+                service.Execute(command, command);
+            }
+
+            Assert.All(commands, c => Assert.True(c.Executed.Wait(TimeSpan.FromSeconds(5))));
+            Assert.Equal(1, TestCommand.MostRunning);
+        }
+
         private sealed class TestCommand : ICommand, IExecutionInfo
         {
             private static int running;
