@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Lib;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Xunit;
 
@@ -45,6 +48,17 @@ namespace Security.Tests.Core
 
             Assert.All(commands, c => Assert.True(c.Executed.Wait(TimeSpan.FromSeconds(5))));
             Assert.Equal(1, TestCommand.MostRunning);
+        }
+
+        [Fact]
+        public void ConcurrentEncryptDecryptRoundTrips()
+        {
+            using var key = RSA.Create(2048);
+            Parallel.For(0, 100, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i =>
+            {
+                var data = RandomNumberGenerator.GetBytes(1000 + i);
+                Assert.Equal(data, CryptoAesRsa.Decrypt(key, CryptoAesRsa.Encrypt(key, data)));
+            });
         }
 
         private sealed class TestCommand : ICommand, IExecutionInfo

@@ -7,9 +7,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Lib
     internal class CryptoAesRsa
     {
         /// <summary>
-        /// A single static instance is shared by Encrypt and Decrypt and replaced on every call, so
-        /// concurrent calls can overwrite each other's key.
+        /// Each thread has its own instance, shared by Encrypt and Decrypt and replaced on every
+        /// call, so concurrent calls on other threads keep their own key.
         /// </summary>
+        [System.ThreadStatic]
         static AesCryptoServiceProvider aes;
 
         /// <summary>
@@ -26,6 +27,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Lib
             if (iv != null && iv.Length != 16)
                 throw new System.Exception("IV length must be 16 bytes!");
 
+            aes?.Dispose();
             aes = new AesCryptoServiceProvider();
             aes.KeySize = 256;
             aes.BlockSize = 128;
