@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Lib;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Logging;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Types;
 using Xunit;
 
@@ -51,6 +53,34 @@ namespace Security.Tests.Core
         }
 
         [Fact]
+        public void LogFileKeepsRollingPastTenBackups()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var live = Path.Combine(Directory.CreateDirectory(folder).FullName, "x.log");
+            try
+            {
+                for (var roll = 0; roll < 22; roll++)
+                {
+                    using (var stream = new FileStream(live, FileMode.Create))
+                    {
+                        stream.WriteByte((byte)roll);
+                        stream.SetLength(50000001);
+                    }
+                    RollingLogger.Roll(live);
+                    Assert.False(File.Exists(live));
+                }
+
+                Assert.Equal(20, Directory.GetFiles(folder).Length);
+                Assert.Equal(21, File.ReadAllBytes(Path.Combine(folder, "x.0.log"))[0]);
+                Assert.Equal(2, File.ReadAllBytes(Path.Combine(folder, "x.19.log"))[0]);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void ConcurrentEncryptDecryptRoundTrips()
         {
             using var key = RSA.Create(2048);
@@ -90,6 +120,17 @@ namespace Security.Tests.Core
                 Interlocked.Increment(ref Count);
                 Executed.Set();
             }
+        }
+
+        private sealed class RollingLogger : LoggerBase
+        {
+            public RollingLogger(string folder) : base(default, default, folder, null, "")
+            {
+            }
+
+            public override string LogFileName => "x.log";
+
+            public static void Roll(string logFilePath) => RollLogFile(logFilePath);
         }
     }
 }

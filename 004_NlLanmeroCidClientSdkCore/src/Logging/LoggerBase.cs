@@ -94,15 +94,15 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core.Logging
                 // if that file has vanished.
                 if (!backUps.Any()) return;
 
-                // Only names exactly two characters longer than the live file count as backups,
-                // such as "x.0.log" against "x.log". This limits recognised backups to
-                // single-digit numbers.
+                // Only names two or three characters longer than the live file count as
+                // backups, such as "x.0.log" or "x.10.log" against "x.log", which covers the
+                // numbers up to 19 that are kept.
                 var extendedBackups = backUps.Where(
                     (fileName) =>
-                        fileName.Length == logFilePath.Length + 2).ToArray();
+                        fileName.Length == logFilePath.Length + 2 || fileName.Length == logFilePath.Length + 3).ToArray();
 
-                // Sorting is ordinal by name, so ".0" comes before ".1" and so on.
-                Array.Sort(extendedBackups, 0, extendedBackups.Length);
+                // Sorting is by length, then ordinal by name, so ".2" comes before ".10" and so on.
+                Array.Sort(extendedBackups, (a, b) => a.Length != b.Length ? a.Length - b.Length : string.CompareOrdinal(a, b));
 
                 // When 20 backups exist, the one at index 19 is deleted so the shift below keeps
                 // at most 20.
