@@ -45,7 +45,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
 
         private Queue Queue { get; set; }
 
-        private ConcurrentBag<CommandExecutionWrapper> WaitQueue { get; set; }
+        private ConcurrentDictionary<CommandExecutionWrapper, bool> WaitQueue { get; set; }
 
         /// <summary>
         /// The unlocked check is a cheap fast path, and the check inside the lock stops two callers
@@ -61,7 +61,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     // Check if service is not started somewhere in between.
                     if (this.Status == ServiceStatus.Stopped)
                     {
-                        this.WaitQueue = new ConcurrentBag<CommandExecutionWrapper>();
+                        this.WaitQueue = new ConcurrentDictionary<CommandExecutionWrapper, bool>();
                         this.Queue = new Queue();
                         var queueThread = new ThreadStart(this.QueueEntryHandler);
                         var waitQueueThread = new ThreadStart(this.WaitQueueEntryHandler);
@@ -92,14 +92,22 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     // Check if service is not stopped somewhere in between.
                     if (this.Status == ServiceStatus.Running)
                     {
-                        // Nulling the wait queue makes later Wait calls no-ops through the
-                        // null-conditional Add.
-                        this.WaitQueue = null;
+                        // Status turns Stopped first, and both workers are woken and joined
+                        // before the queues are nulled, so neither reads a null queue nor runs
+                        // on beside the workers of a following Start.
+                        this.Status = ServiceStatus.Stopped;
                         // Disposing the queue makes the blocked Dequeue return null, which lets
                         // the worker loop see Stopped and exit.
                         this.Queue?.Dispose();
+                        this.WaitQueueAutoResetEvent?.Set();
+                        if (Thread.CurrentThread != this.QueueWorkerThread) this.QueueWorkerThread?.Join();
+                        if (Thread.CurrentThread != this.WaitQueueWorkerThread) this.WaitQueueWorkerThread?.Join();
+                        // Nulling the wait queue makes later Wait calls no-ops through the
+                        // null-conditional TryAdd.
+                        this.WaitQueue = null;
                         this.Queue = null;
-                        this.Status = ServiceStatus.Stopped;
+                        this.WaitQueueAutoResetEvent?.Dispose();
+                        this.WaitQueueAutoResetEvent = null;
                     }
                 }
             }
@@ -162,7 +170,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         {
             while (this.Status == ServiceStatus.Running)
             {
-                foreach (var item in this.WaitQueue.Where(p => p.ExecutionInfo.CanExecute && p.Enqueued.AddSeconds(15) <= DateTime.UtcNow))
+                foreach (var item in this.WaitQueue.Keys.Where(p => p.ExecutionInfo.CanExecute && p.Enqueued.AddSeconds(15) <= DateTime.UtcNow))
                 {
                     if (this._logger?.LogLevel >= LogLevel.Verbose)
                     {
@@ -172,9 +180,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                     {
                         return;
                     }
-                    // TryTake removes an arbitrary element, not necessarily item, but item is the
-                    // one that gets handled afterwards.
-                    if (this.WaitQueue.TryTake(out var waitItem))
+                    // TryRemove takes out exactly the due item that gets handled afterwards.
+                    if (this.WaitQueue.TryRemove(item, out _))
                     {
                         if (item.Expired == false)
                         {
@@ -184,7 +191,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                         }
                     }
                 }
-                // Waits 1000 ms between scans. Dispose sets the event so the loop can see Stopped
+                // Waits 1000 ms between scans. Stop sets the event so the loop can see Stopped
                 // without waiting out the timeout.
                 this.WaitQueueAutoResetEvent.WaitOne(1000);
             }
@@ -294,7 +301,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
                 }
                 // The timestamp restarts the 15-second retry delay each time a command is parked.
                 commandExecutionWrapper.Enqueued = DateTime.UtcNow;
-                this.WaitQueue?.Add(commandExecutionWrapper);
+                this.WaitQueue?.TryAdd(commandExecutionWrapper, true);
             }
             catch { }
         }
@@ -309,6 +316,7 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Core
         {
             if (disposing)
             {
+                this.Stop();
                 this.Status = ServiceStatus.Stopped;
                 WaitQueueAutoResetEvent?.Set();
                 this.Queue?.Dispose();
