@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
@@ -13,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Microsoft.AspNet.SignalR.Client;
+using Microsoft.AspNet.SignalR.Client.Http;
 using CertificateWarning = Nl.Lanmero.Cid.Client.Sdk.CertificateWarning;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
@@ -403,6 +405,27 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
         }
 
         /// <summary>
+        /// The library's own http client, with the validation method above as the server
+        /// certificate callback of every handler it builds.
+        /// </summary>
+        private sealed class ValidatingHttpClient : DefaultHttpClient
+        {
+            private readonly Func<HttpRequestMessage, X509Certificate2, X509Chain, SslPolicyErrors, bool> _validate;
+
+            internal ValidatingHttpClient(Func<HttpRequestMessage, X509Certificate2, X509Chain, SslPolicyErrors, bool> validate)
+            {
+                _validate = validate;
+            }
+
+            protected override HttpMessageHandler CreateHandler()
+            {
+                var handler = (HttpClientHandler)base.CreateHandler();
+                handler.ServerCertificateCustomValidationCallback = _validate;
+                return handler;
+            }
+        }
+
+        /// <summary>
         /// Returns true for an empty list or for warnings outside the blocking set. The first
         /// blocking warning ends the loop with false.
         /// </summary>
@@ -481,7 +504,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
                         try
                         {
                             _logger.LogVerbose("Start hub connection: " + _hubConnection.Url + ".");
-                            var task = _hubConnection.Start();
+                            var task = _hubConnection.Start(new ValidatingHttpClient(_hubConnection_Validate));
                             // Waits at most 10 s. On a timeout or an exception, a retry is left to
                             // the monitor instead of retrying here.
                             if (!task.Wait(10000))

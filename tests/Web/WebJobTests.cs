@@ -1,17 +1,25 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Lib;
+using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
+using Nl.Lanmero.Cid.Client.Sdk.Options;
 using Nl.Lanmero.Cid.Client.Sdk.Web;
 using Xunit;
+using SignalServiceProxy = Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal.ServiceProxy;
 
 namespace Security.Tests.Web
 {
@@ -280,6 +288,44 @@ namespace Security.Tests.Web
             var cancelled = Events.Next<SessionOpenCancelledEventArgs>(h => harness.Applicant.SessionManager.SessionOpenCancelled += (s, e) => h(e));
             await harness.OpenDetachedAsync(accept: false);
             Assert.Equal(SessionOpenCancelledReason.SignerCancelled, (await cancelled.WaitAsync(WebHarness.Timeout)).Reason);
+        }
+
+        [Fact]
+        public async Task SignalRChecksTheGatewayCertificateOverHttps()
+        {
+            using var certificate = TestCertificates.Authority("CN=127.0.0.1", RSA.Create(2048));
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate)));
+            await using var gateway = builder.Build();
+            await gateway.StartAsync();
+            var validator = new RecordingValidator();
+
+            var proxy = new SignalServiceProxy(gateway.Urls.Single(), null, new NullLogger(), "TestSigner", false, validator, new ChainCache(),
+                RevocationValidationType.Disabled, Guid.Empty);
+            proxy.Start(Guid.NewGuid());
+            proxy.Stop();
+            Assert.Contains(validator.Checked, c => c.Thumbprint == certificate.Thumbprint);
+        }
+
+        private sealed class RecordingValidator : ICertificateValidator
+        {
+            public readonly List<X509Certificate2> Checked = new List<X509Certificate2>();
+            public List<CertificateWarning> Validate(byte[] certificateBytes) => new List<CertificateWarning>();
+            public List<CertificateWarning> Validate(string certificate) => new List<CertificateWarning>();
+            public List<CertificateWarning> Validate(X509Certificate2 certificate)
+            {
+                Checked.Add(certificate);
+                return new List<CertificateWarning>();
+            }
+        }
+
+        private sealed class NullLogger : Nl.Lanmero.Cid.Client.Sdk.Core.Logging.ILogger
+        {
+            public void LogError(string message) { }
+            public void LogError(string message, Exception exception) { }
+            public void LogVerbose(string message) { }
+            public LogLevel LogLevel => default;
+            public void Dispose() { }
         }
     }
 }
