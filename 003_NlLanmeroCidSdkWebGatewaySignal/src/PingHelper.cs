@@ -48,6 +48,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
             // messages.
             _pingId = Guid.NewGuid();
             _pingReceived = false;
+            // A reply that came after an earlier call's timeout may have left the event set.
+            _waitHandle.Reset();
             // first we register to all "ping" calls and wait for certain event
             var pingSubscription = _hubProxy.On<Guid>("Ping", _hubProxy_Ping);
             try
@@ -84,13 +86,13 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
         /// </summary>
         internal void _hubProxy_Ping(Guid id)
         {
+            // Only the reply to this call's id signals the wait; pings with another id are
+            // ignored.
             if (id == _pingId)
             {
                 _pingReceived = true;
+                _waitHandle.Set();
             }
-            // Any incoming ping signals the wait, even one whose id does not match; Ping then sees
-            // _pingReceived still false and returns -1 before the full timeout.
-            _waitHandle.Set();
         }
 
         #endregion

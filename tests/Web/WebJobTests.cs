@@ -9,8 +9,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNet.SignalR.Client;
+using Microsoft.AspNet.SignalR.Client.Hubs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Nl.Lanmero.Cid.Client.Sdk;
 using Nl.Lanmero.Cid.Client.Sdk.Core;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Caching;
@@ -18,6 +22,7 @@ using Nl.Lanmero.Cid.Client.Sdk.Core.Lib;
 using Nl.Lanmero.Cid.Client.Sdk.Core.Validators;
 using Nl.Lanmero.Cid.Client.Sdk.Options;
 using Nl.Lanmero.Cid.Client.Sdk.Web;
+using Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal;
 using Xunit;
 using SignalServiceProxy = Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal.ServiceProxy;
 
@@ -307,6 +312,12 @@ namespace Security.Tests.Web
             Assert.Contains(validator.Checked, c => c.Thumbprint == certificate.Thumbprint);
         }
 
+        [Fact]
+        public void SignalRPingWaitsForItsOwnReply()
+        {
+            Assert.InRange(new PingHelper(new PingHub()).Ping(), 150, 5000);
+        }
+
         private sealed class RecordingValidator : ICertificateValidator
         {
             public readonly List<X509Certificate2> Checked = new List<X509Certificate2>();
@@ -326,6 +337,25 @@ namespace Security.Tests.Web
             public void LogVerbose(string message) { }
             public LogLevel LogLevel => default;
             public void Dispose() { }
+        }
+
+        /// <summary>A hub on which another client's ping arrives first, and the reply to this one 200 ms later.</summary>
+        private sealed class PingHub : IHubProxy
+        {
+            private readonly HubProxy _hub = new HubProxy(null, "ApplicationHub");
+            public JToken this[string name] { get => null; set { } }
+            public JsonSerializer JsonSerializer { get; } = new JsonSerializer();
+            public Subscription Subscribe(string eventName) => _hub.Subscribe(eventName);
+            public Task Invoke(string method, params object[] args) => Task.CompletedTask;
+            public Task Invoke<T>(string method, Action<T> onProgress, params object[] args) => Task.CompletedTask;
+            public Task<TResult> Invoke<TResult, TProgress>(string method, Action<TProgress> onProgress, params object[] args) => Task.FromResult(default(TResult));
+
+            public Task<T> Invoke<T>(string method, params object[] args)
+            {
+                _hub.InvokeEvent("Ping", new[] { JToken.FromObject(Guid.NewGuid()) });
+                Task.Delay(200).ContinueWith(_ => _hub.InvokeEvent("Ping", new[] { JToken.FromObject(args[0]) }));
+                return Task.FromResult(default(T));
+            }
         }
     }
 }
