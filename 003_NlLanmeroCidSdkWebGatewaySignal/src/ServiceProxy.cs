@@ -50,7 +50,8 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
         private bool _resetIssued;
         /// <summary>
         /// Timeout in milliseconds (30 s) for every hub invocation below. The Wait result is not
-        /// checked, so on a timeout the call simply returns without a server answer.
+        /// checked, so on a timeout the call simply returns without a server answer; only
+        /// UnregisterConnection counts a timeout as a failure.
         /// </summary>
         private const int TTTL = 30000;
         private X509Certificate2 _serverCertificate;
@@ -653,8 +654,7 @@ namespace Nl.Lanmero.Cid.Sdk.Web.Gateway.Signal
             try
             {
                 Task<bool> task = _hubProxy.Invoke<bool>("UnregisterSignerConnection", invocationId);
-                task.Wait(TTTL);
-                if (!task.Result) throw new ApplicationException("Hubproxy UnregisterSignerConnection failed.");
+                if (!task.Wait(TTTL) || !task.Result) throw new ApplicationException("Hubproxy UnregisterSignerConnection failed.");
             }
             catch (Exception e)
             {
