@@ -150,12 +150,6 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                 {
                     if (_configuration == null)
                     {
-                        // This is set first, so Instance() and the property getters count the
-                        // manager as initialized while the rest of this block is still running. If
-                        // a later step throws, the field stays set and the next Initialize call is
-                        // rejected.
-                        _configuration = configuration;
-
                         // One id tags the start log line, the card-store cache load and the proxy
                         // start, so all three can be matched up in the logs.
                         var invocationId = Guid.NewGuid();
@@ -178,8 +172,8 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                                 break;
                             default:
                                 // Reached only for LogTarget values not listed above. Because
-                                // _configuration is already set, the manager still counts as
-                                // initialized after this throws.
+                                // _configuration is set last, the manager stays uninitialized
+                                // after this throws.
                                 throw new ArgumentException($"Unknown LogTarget '{configuration.LogTarget}'");
                         }
                         _logger.LogVerbose($"Start {Assembly.GetExecutingAssembly().GetName().Version}|{invocationId}");
@@ -258,6 +252,11 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
                         // There is no proxy for data entries, so DataManager answers them cancelled
                         // with Error through the invocation service.
                         _dataManager = new DataManager(null, _invocationService, null, profileAssemblers, null, null, null, _logger, dataEntryStore, tokenSignatureValidators);
+
+                        // This is set last, so Instance() and the property getters count the
+                        // manager as initialized only once every step above has succeeded; if one
+                        // throws, the next Initialize call can try again.
+                        _configuration = configuration;
 
                         // The start runs in the background and is not awaited, so Initialize
                         // returns before the proxy has started; Start catches and logs its own

@@ -50,6 +50,16 @@ namespace Security.Tests.Desktop
         }
 
         [Fact]
+        public void SetUp_FailedInitializeCanBeRetried()
+        {
+            var card = new SmartCard(Pin);
+            Assert.Throws<ArgumentException>(() => InstanceManager.Initialize(new Configuration(LogLevel.Error, (LogTarget)0, null), card));
+
+            Assert.Throws<InvocationException>(() => InstanceManager.Instance());
+            Assert.NotNull(Start(card).SessionManager);
+        }
+
+        [Fact]
         public void SecureElement_CardEventsStateAndRetrieve()
         {
             var card = new SmartCard(Pin, inserted: false);
