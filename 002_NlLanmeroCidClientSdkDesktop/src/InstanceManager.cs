@@ -260,8 +260,10 @@ namespace Nl.Lanmero.Cid.Client.Sdk.Desktop
 
                         // The start runs in the background and is not awaited, so Initialize
                         // returns before the proxy has started; Start catches and logs its own
-                        // exceptions.
-                        Task.Factory.StartNew(() => _serviceProxy.Start(invocationId));
+                        // exceptions. The proxy is held in a local, so a Dispose that runs first
+                        // leaves the task no null field, and Start after Stop does nothing.
+                        var serviceProxy = _serviceProxy;
+                        Task.Factory.StartNew(() => serviceProxy.Start(invocationId));
                         return;
                     }
 
