@@ -339,7 +339,7 @@ namespace Security.Tests.Rest
             public List<Nl.Lanmero.Cid.Client.Sdk.CertificateWarning> Validate(X509Certificate2 certificate) => new();
         }
 
-        private sealed class NullLogger : ILogger
+        internal sealed class NullLogger : ILogger
         {
             public void LogError(string message) { }
             public void LogError(string message, Exception exception) { }

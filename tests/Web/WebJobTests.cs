@@ -319,7 +319,7 @@ namespace Security.Tests.Web
             await gateway.StartAsync();
             var validator = new RecordingValidator();
 
-            var proxy = new SignalServiceProxy(gateway.Urls.Single(), null, new NullLogger(), "TestSigner", false, validator, new ChainCache(),
+            var proxy = new SignalServiceProxy(gateway.Urls.Single(), null, new Rest.RestServiceProxyTests.NullLogger(), "TestSigner", false, validator, new ChainCache(),
                 RevocationValidationType.Disabled, Guid.Empty);
             proxy.Start(Guid.NewGuid());
             proxy.Stop();
@@ -342,15 +342,6 @@ namespace Security.Tests.Web
                 Checked.Add(certificate);
                 return new List<CertificateWarning>();
             }
-        }
-
-        private sealed class NullLogger : Nl.Lanmero.Cid.Client.Sdk.Core.Logging.ILogger
-        {
-            public void LogError(string message) { }
-            public void LogError(string message, Exception exception) { }
-            public void LogVerbose(string message) { }
-            public LogLevel LogLevel => default;
-            public void Dispose() { }
         }
 
         /// <summary>A hub on which another client's ping arrives first, and the reply to this one 200 ms later.</summary>
